@@ -2,8 +2,6 @@ using System;
 
 namespace EmisAdapter
 {
-    public delegate void EmitDataEventHandler(string method, string xml);
-
     public class Emis
     {
         private const string MethodGetCurrentUser = "GetCurrentUser";
@@ -56,7 +54,7 @@ namespace EmisAdapter
 
             // GetTypeFromProgID returns null when the ProgID is not registered, and
             // Activator.CreateInstance then throws, so State stays Null.
-            var patientAccessType = Type.GetTypeFromProgID("EM_PACC.PatientAccess");
+            var patientAccessType = Type.GetTypeFromProgID("EM_PACC.PatientAccess") ?? Type.GetType("EM_PACC.PatientAccess, EM_PACC");
             _api = Activator.CreateInstance(patientAccessType);
 
             State = ApiState.Created;
@@ -464,9 +462,9 @@ namespace EmisAdapter
         /// <summary>
         /// Outcome 4 is accepted alongside 1 so an expired password still yields a session.
         /// </summary>
-        private void Initialise(int status, object outcome, object errorMsg, object session, object loginId)
+        private void Initialise(int status, object session, object loginId, object outcome, object errorMsg)
         {
-            CheckForException(status, outcome, errorMsg, new[] { 1, 4 });
+            CheckForException(status, errorMsg, outcome, new[] { 1, 4 });
             SessionId = session as string;
             LoginId = loginId as string;
             // 4-Password Expired (but might be valid to do admin).
@@ -477,7 +475,7 @@ namespace EmisAdapter
         /// A call counts as failed unless status is 1, outcome is in expectedOutcomes and is not 0,
         /// and the trimmed message is empty. With no list given, only outcome 1 passes.
         /// </summary>
-        private void CheckForException(int status, object outcome, object errorMsg, int[] expectedOutcomes = null)
+        private void CheckForException(int status, object errorMsg, object outcome, int[] expectedOutcomes = null)
         {
             // The result of the interface is an integer shown in the 'status' variable, the below code will throw an exception if any of the following is false:
             //  - if the status = 1 and outcome <> 1 then either E (lack of rights), or the request contains invalid data for the call

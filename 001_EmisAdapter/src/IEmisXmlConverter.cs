@@ -6,7 +6,7 @@ namespace EmisAdapter
     /// <summary>
     /// The states of the API, listed in order from none through to logged on.
     /// </summary>
-    public enum ApiState { Null, Created, Initialized, LoggedOn }
+    public enum ApiState { Null, Created, InitialisedPwdExpired, Initialized, InitialisedPwdOk = Initialized, LoggedOn }
 
     /// <summary>
     /// Converts between the clinical system's XML and the adapter's data formats, including

@@ -1,0 +1,1 @@
+namespace Hl7.Fhir.Model { }
