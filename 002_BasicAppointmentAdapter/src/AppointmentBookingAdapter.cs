@@ -199,6 +199,16 @@ namespace BasicAppointmentAdapter
             _connectionSettings.CheckHeaders(headers);
             return GetValueSet(identifier);
         }
+
+        public string GetAttachment(string binaryId, NameValueCollection headers)
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public string GetChangedPatients(string lastUpdated, bool demographicsOnly, NameValueCollection headers)
+        {
+            throw new System.NotImplementedException();
+        }
         #endregion
 
         public event LoginDetails RequestLoginDetails;

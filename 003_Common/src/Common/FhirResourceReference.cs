@@ -1,17 +1,28 @@
 namespace Common
 {
     /// <summary>
-    /// The resource names that references are built from, e.g. "Patient/12".
+    /// The resources that references point at, e.g. "Patient/12".
     /// </summary>
-    public static class FhirResourceReference
+    public enum FhirResourceReference
     {
-        public const string Patient = "Patient";
-        public const string Practitioner = "Practitioner";
-        public const string Encounter = "Encounter";
-        public const string Location = "Location";
-        public const string Binary = "Binary";
-        public const string Specimen = "Specimen";
-        public const string Schedule = "Schedule";
-        public const string AppointmentSlot = "Slot";
+        Patient,
+        Practitioner,
+        Encounter,
+        Location,
+        Binary,
+        Specimen,
+        Schedule,
+        AppointmentSlot
+    }
+
+    public static class FhirResourceReferenceExtensions
+    {
+        /// <summary>
+        /// The FHIR resource name: the member's name, but "Slot" for AppointmentSlot.
+        /// </summary>
+        public static string ResourceName(this FhirResourceReference reference)
+        {
+            return reference == FhirResourceReference.AppointmentSlot ? "Slot" : reference.ToString();
+        }
     }
 }

@@ -68,15 +68,17 @@ namespace Common
             }.ToString(Newtonsoft.Json.Formatting.None);
         }
 
-        public static string ResourceReferenceAsString(string id, string resourceType) => $"{resourceType}/{id}";
+        public static string ResourceReferenceAsString(string id, FhirResourceReference resourceType) => $"{resourceType.ResourceName()}/{id}";
 
-        public static Uri ResourceReferenceAsUri(string id, string resourceType) => new Uri(ResourceReferenceAsString(id, resourceType), UriKind.Relative);
+        public static Uri ResourceReferenceAsUri(string id, FhirResourceReference resourceType) => new Uri(ResourceReferenceAsString(id, resourceType), UriKind.Relative);
 
         public static bool IsExactType<T>(object value) => value != null && value.GetType() == typeof(T);
 
         public static bool IsNullOrEmpty<T>(this ICollection<T> list) => list == null || list.Count == 0;
 
-        public static int? NullableInt(string value) => int.TryParse(value, out var result) ? result : (int?)null;
+        public static int? NullableInt(this string value) => int.TryParse(value, out var result) ? result : (int?)null;
+
+        public static string PrefixWithNewLine(this string text) => string.IsNullOrEmpty(text) ? text : Environment.NewLine + text;
 
         public static string ToMaxLength(string value, int maxLength) => value?.Length > maxLength ? value.Substring(0, maxLength) : value;
 
