@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using Common;
-using EmisAdapter.EmisExtract2;
 using EmisAdapter.EmisFhir1;
 using EmisAdapter.EmisFhir3;
 using Fhir1;
@@ -89,7 +88,7 @@ namespace EmisAdapter
       };
     }
 
-    public override ResourceEntry ToFhirResourceEntry(string patientId, string consultationId, string header)
+    public override ResourceEntry ToFhirResourceEntry(string patientId, string consultationId = null, string header = null)
     {
       return JsonTransform.CreateResourceEntry(EncounterResource(patientId), this);
     }
@@ -111,7 +110,7 @@ namespace EmisAdapter
       };
     }
 
-    public override DomainResource ToFhir3(string patientId, string consultationId, string header)
+    public override DomainResource ToFhir3(string patientId, string consultationId = null, string header = null)
     {
       var encounter = new Encounter
       {

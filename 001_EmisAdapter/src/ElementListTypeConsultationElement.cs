@@ -60,7 +60,7 @@ namespace EmisAdapter
       }
 
       EventType eventType = EventType.Create(observation.Issued, observation.Name, observation.Comments, options);
-      eventType.AsNumeric(observation.Value);
+      eventType.AsNumericUnits(observation.Value);
       if (!string.IsNullOrEmpty(options.GroupId))
       {
         eventType.GroupID = options.GroupId;
@@ -71,7 +71,7 @@ namespace EmisAdapter
 
     public static ElementListTypeConsultationElement Create(Immunization immunisation, ConsultationOptions options)
     { 
-      EventType eventType = EventType.CreateFhir1(options.FhirToEventDateOrEncounterDate(immunisation.Date), immunisation.VaccineType, immunisation.GetStringExtension("http://fhir.mireto.com/notes"), options);
+      EventType eventType = EventType.CreateWithReadFallback(options.FhirToEventDateOrEncounterDate(immunisation.Date), immunisation.VaccineType, immunisation.GetStringExtension("http://fhir.mireto.com/notes"), options);
       eventType.AsImmunisation(immunisation);
      
       return Create(options.RefId, HeaderExtension(immunisation), eventType);
@@ -92,7 +92,7 @@ namespace EmisAdapter
 
     public static ElementListTypeConsultationElement Create(Condition condition, ConsultationOptions options)
     {
-      EventType eventType = EventType.CreateFhir1(options.FhirToEventDateOrEncounterDate(condition.DateAsserted), condition.Code, condition.Notes.PrefixWithNewLine(), options);
+      EventType eventType = EventType.CreateWithReadFallback(options.FhirToEventDateOrEncounterDate(condition.DateAsserted), condition.Code, condition.Notes.PrefixWithNewLine(), options);
       return Create(options.RefId, "Comment", eventType);
     }
 
@@ -215,7 +215,7 @@ namespace EmisAdapter
 
     private static ElementListTypeConsultationElement FromAllergy(AllergyIntolerance allergy, ConsultationOptions options)
     {  
-      AllergyType allergyType = AllergyType.CreateFhir3(allergy, options);
+      AllergyType allergyType = AllergyType.FromFhir3(allergy, options);
       return Create(options.RefId, "Allergy", allergyType);
     }  
 

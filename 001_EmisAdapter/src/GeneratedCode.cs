@@ -82,8 +82,8 @@ namespace EmisAdapter {
 
             var coding = code.FindPreferredScheme(options.CodingScheme) ?? code.Coding[0];
 
-            result.Codes = StringCodeType.kd(coding, false);
-            result.TermID = StringCodeType.kd(coding, true);
+            result.Codes = StringCodeType.Create(coding, false);
+            result.TermID = StringCodeType.Create(coding, true);
 
             return result;
           }
@@ -538,8 +538,8 @@ namespace EmisAdapter {
                 },
                 DisplayTerm = displayTerm,
                 DescriptiveText = description,
-                Code = StringCodeType.kd(coding, false),
-                TermID = StringCodeType.kd(coding, true),
+                Code = StringCodeType.Create(coding, false),
+                TermID = StringCodeType.Create(coding, true),
                 EventType1 = EventTypeEventType.Item1,
                 EventType1Specified = true,
             };

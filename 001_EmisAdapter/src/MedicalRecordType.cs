@@ -593,7 +593,7 @@ namespace EmisAdapter
         
         private void InitialiseNewBundle()
         {
-            _bundle = new Bundle("EMIS medical record", FhirSystemTime.Now())
+            _bundle = new Bundle("EMIS medical record", AdditionalFhirResources.FhirSystemTime.Now())
             {
                 Id = new Uri("http://medicalrecord.example/medicalrecord")
             };
@@ -992,7 +992,7 @@ namespace EmisAdapter
         {
             return medicationType == null || 
                 !medicationType.PrescriptionTypeSpecified || 
-                PrescriptionTypeEnum.ACUTE != medicationType.PrescriptionType;
+                MedicationTypePrescriptionType.ACUTE != medicationType.PrescriptionType;
         }
 
         private string DrugTerm(MedicationType medicationType)

@@ -166,7 +166,7 @@ namespace EmisAdapter.EmisFhir1
                 Id = Common.Utils.StripGuid(e.GUID),
                 Name = e.CreateCodeableConcept(),
                 Issued = e.DateAndTime,
-                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
+                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Comments = e.DescriptiveText,
                 Status = Observation.ObservationStatus.Final,
                 Reliability = Observation.ObservationReliability.Unknown,
@@ -192,7 +192,7 @@ namespace EmisAdapter.EmisFhir1
 
         private static List<ResourceReference> ToPractitionerList(this IdentType emisIdentifier)
         {
-            return CreateNameValueResourceReferenceAsList(FhirResourceReference.PRACTITIONER, emisIdentifier);
+            return CreateNameValueResourceReferenceAsList(FhirResourceReference.Practitioner, emisIdentifier);
         }
 
 
@@ -201,12 +201,12 @@ namespace EmisAdapter.EmisFhir1
             Condition condition = new Condition()
             {
                 Id = Common.Utils.StripGuid(e.GUID),
-                Asserter = CreateNameValueResourceReference(FhirResourceReference.PRACTITIONER, e.ResponsibleUser),
+                Asserter = CreateNameValueResourceReference(FhirResourceReference.Practitioner, e.ResponsibleUser),
                 Code = e.CreateCodeableConcept(),
                 DateAsserted = Common.DateUtils.ConvertDefaultDateToFhirDate(e.AssignedDate),
-                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
+                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Notes = e.DescriptiveText,
-                Encounter = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.ENCOUNTER, consultationId),
+                Encounter = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Encounter, consultationId),
             };
 
             var retVal = condition;
@@ -242,12 +242,12 @@ namespace EmisAdapter.EmisFhir1
             MedicationPrescription medicationPrescription = new MedicationPrescription()
             {
                 Id = resourceId,
-                Prescriber = CreateNameValueResourceReference(FhirResourceReference.PRACTITIONER, m.ResponsibleUser),
+                Prescriber = CreateNameValueResourceReference(FhirResourceReference.Practitioner, m.ResponsibleUser),
                 DateWritten = Common.DateUtils.ConvertDefaultDateToFhirDate(m.AssignedDate),
-                Patient = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
+                Patient = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Medication = medication == null ? CreateResourceReference((MedicationTypeDrug)m.Drug) : FhirUtils.MedicationReference(medication),
                 DosageInstruction = CreateDosageInstructionComponent(m),
-                Encounter = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.ENCOUNTER, consultationId),
+                Encounter = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Encounter, consultationId),
                 Dispense = DispenseInformation(m),
                 Status = CreateMedicationPrescriptionStatus(m),
             };
@@ -344,8 +344,8 @@ namespace EmisAdapter.EmisFhir1
             {
                 Id = Common.Utils.StripGuid(c.GUID),
                 RecordedDate = c.FhirDateTime,
-                Recorder = CreateNameValueResourceReference(FhirResourceReference.PRACTITIONER, c.ResponsibleUser),
-                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
+                Recorder = CreateNameValueResourceReference(FhirResourceReference.Practitioner, c.ResponsibleUser),
+                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Substance = new ResourceReference()
                 {
                     Display = c.DisplayTerm,
@@ -364,14 +364,14 @@ namespace EmisAdapter.EmisFhir1
             {
                 Id = Common.Utils.StripGuid(a.GUID),
                 MasterIdentifier = FhirUtils.CreateIdentifier("http://www.e-mis.com/emisopen/MedicalRecord/IdentType/GUID", a.GUID),
-                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
+                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Author = a.ResponsibleUser.ToPractitionerList(),
                 Indexed = a.DateAndTime.HasValue ? (DateTimeOffset?)a.DateAndTime : null,
                 Type = a.CreateCodeableConcept() ?? FhirUtils.CreateCodeableConcept("EmisWeb attachment"),
                 Status = DocumentReference.DocumentReferenceStatus.Current,
                 Description = string.IsNullOrEmpty(a.DescriptiveText) ? a.Title : a.DescriptiveText,
                 MimeType = "application/binary",
-                Location = Common.Utils.ResourceReferenceAsUri(a.BinaryPseudoId(patientId), FhirResourceReference.BINARY)
+                Location = Common.Utils.ResourceReferenceAsUri(a.BinaryPseudoId(patientId), FhirResourceReference.Binary)
             };
 
             var retVal = documentReference;
@@ -391,8 +391,8 @@ namespace EmisAdapter.EmisFhir1
                 Issued = Common.DateUtils.ToNullableDateTimeOffset(reportDate),
                 Status = Observation.ObservationStatus.Final,
                 Reliability = Observation.ObservationReliability.Unknown,
-                Specimen = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.SPECIMEN, test.SpecimenID),
-                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
+                Specimen = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Specimen, test.SpecimenID),
+                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Value = ObservationQuantity(test.NumericValue),
                 ReferenceRange = ObservationRanges(test.RangeInformationList),
                 Comments = EmisUtils.CommentList(test),
@@ -446,8 +446,8 @@ namespace EmisAdapter.EmisFhir1
                 Issued = Common.DateUtils.ToNullableDateTimeOffset(Common.DateUtils.DefaultDateStringToDate(investigation.InvestigationPerformedDateTime)),
                 Status = Observation.ObservationStatus.Final,
                 Reliability = Observation.ObservationReliability.Unknown,
-                Specimen = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.SPECIMEN, investigation.SpecimenID),
-                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
+                Specimen = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Specimen, investigation.SpecimenID),
+                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Comments = EmisUtils.CommentList(investigation),
                 Performer = investigation.ResponsibleUser.ToPractitionerList()
             };
@@ -463,8 +463,8 @@ namespace EmisAdapter.EmisFhir1
                 Issued = Common.DateUtils.ToNullableDateTimeOffset(Common.DateUtils.DefaultDateStringToDate(investigation.AssignedDate)),
                 Status = Observation.ObservationStatus.Final,
                 Reliability = Observation.ObservationReliability.Unknown,
-                Specimen = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.SPECIMEN, investigation.SpecimenID),
-                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
+                Specimen = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Specimen, investigation.SpecimenID),
+                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Comments = EmisUtils.CommentList(investigation),
                 Performer = investigation.ResponsibleUser.ToPractitionerList()
             };
@@ -490,8 +490,8 @@ namespace EmisAdapter.EmisFhir1
                 Id = Common.Utils.StripGuid(e.GUID),
                 Date = e.FhirDateTime,
                 VaccineType = e.CreateCodeableConcept(),
-                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PATIENT, patientId),
-                Performer = CreateNameValueResourceReference(FhirResourceReference.PRACTITIONER, e.ResponsibleUser),
+                Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
+                Performer = CreateNameValueResourceReference(FhirResourceReference.Practitioner, e.ResponsibleUser),
                 RefusedIndicator = false,
                 Reported = false,
                 LotNumber = EmisUtils.GetQualifier(e, "Batch Number"),
@@ -714,7 +714,7 @@ namespace EmisAdapter.EmisFhir1
             {
                 new Encounter.EncounterParticipantComponent()
                 {
-                    Individual = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.PRACTITIONER, practitionerId.DBID)
+                    Individual = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Practitioner, practitionerId.DBID)
                 }
             };
         }
@@ -728,7 +728,7 @@ namespace EmisAdapter.EmisFhir1
             {
                 new Encounter.EncounterLocationComponent()
                 {
-                    Location = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.LOCATION, locationId.DBID)
+                    Location = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Location, locationId.DBID)
                 }
             };
         }

@@ -58,8 +58,8 @@ namespace EmisAdapter.EmisFhir3
 
         public static List<CodeableConcept> CreateCodeableConceptList(
             this StringCodeType code, 
-            StringCodeType termId,
-            string displayTerm)
+            StringCodeType termId = null,
+            string displayTerm = null)
         {
             var codeableConcept = CreateCodeableConcept(code, termId, displayTerm);
 
@@ -70,8 +70,8 @@ namespace EmisAdapter.EmisFhir3
 
         public static CodeableConcept CreateCodeableConcept(
             this StringCodeType code, 
-            StringCodeType termId,
-            string displayTerm)
+            StringCodeType termId = null,
+            string displayTerm = null)
         {
             // Returns null for a null or empty code. When termId is present, its scheme, value,
             // term and mapping win over the code's own, with displayTerm kept in both cases.

@@ -165,7 +165,7 @@ namespace EmisAdapter.EmisFhir3
             xml = xml?.Replace(
                 "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.e-mis.com/emisopen/MedicalRecord\"",
                 string.Empty);
-            var bundle = string.IsNullOrEmpty(xml) ? Fhir3Utils.EmptyBundle("Emis") : fn(xml, s);
+            var bundle = string.IsNullOrEmpty(xml) ? FhirUtils3.EmptyBundle("Emis") : fn(xml, s);
             return bundle.ToJson();
         }
 
@@ -194,7 +194,7 @@ namespace EmisAdapter.EmisFhir3
         private static Bundle ProcessXmlList(Func<XElement, object, Hl7.Fhir.Model.Resource> fn, string listName, string itemName, string xml, object obj)
         {
             var elements = xml.Fragment(listName).Elements(itemName);
-            var bundle = Fhir3Utils.EmptyBundle("Emis");
+            var bundle = FhirUtils3.EmptyBundle("Emis");
             // Converters may return null for an element they cannot map; those are skipped, so a
             // bundle can have fewer entries than the list has items.
             foreach (var entry in elements.Select(e => fn(e, obj)).Where(e => e != null))

@@ -1,0 +1,135 @@
+using System;
+using System.Runtime.Caching;
+using System.Threading.Tasks;
+using com.mireto.pyrusconnect.edge;
+using Common;
+using Xunit;
+
+namespace Edge.Tests
+{
+    public class FacadeTests
+    {
+        private readonly Facade _facade = new Facade("adapter=Mock");
+
+        [Fact]
+        public async Task NameAndVersionComeFromTheAdapterOfTheConnectionString()
+        {
+            Assert.Equal("MockAdapter", await _facade.Name(null));
+            Assert.Equal("InpsVisionAdapter", await _facade.Name("adapter=InpsVision"));
+            Assert.Equal("TppSystmOneAdapter", await _facade.Name(new object[] { "adapter=3" }));
+            Assert.Equal(typeof(Facade).Assembly.GetName().Version.ToString(), await _facade.Version(null));
+        }
+
+        [Fact]
+        public async Task RequestsReachTheChosenAdapter()
+        {
+            Assert.Null(await _facade.Get(new object[] { "Patient/1" }));
+            await Assert.ThrowsAsync<NotImplementedException>(() => _facade.Get(new object[] { "Location/1" }));
+            await Assert.ThrowsAsync<NotImplementedException>(() => _facade.Put(new object[] { "Patient/1", "{}" }));
+            var e = await Assert.ThrowsAsync<NotSupportedException>(() => _facade.Get(new object[] { "Patient/1", "adapter=InpsVision" }));
+            Assert.Contains("INPS Vision", e.Message);
+            e = await Assert.ThrowsAsync<NotSupportedException>(() => _facade.Post(new object[] { "Patient/1", "{}", "adapter=TppSystmOne" }));
+            Assert.Contains("TPP SystmOne", e.Message);
+            await Assert.ThrowsAsync<NotSupportedException>(() => _facade.Delete(new object[] { "Patient/1" }));
+        }
+
+        [Fact]
+        public async Task BadConnectionStringsAndHeadersGiveArgumentException()
+        {
+            await Assert.ThrowsAsync<ArgumentException>(() => _facade.Name("adapter=Nothing"));
+            await Assert.ThrowsAsync<ArgumentException>(() => _facade.Name("adapter"));
+            await Assert.ThrowsAsync<ArgumentException>(() => _facade.Get(new object[] { "Patient/1", null, "not json" }));
+        }
+
+        [Fact]
+        public async Task ConfigTurnsTheStringCacheOffAndOn()
+        {
+            await _facade.Config("x?adapterCache=false");
+            Assert.False(StringCache.Enabled);
+            await _facade.Config("adaptercache=TRUE&adapterExpiry=0");
+            Assert.True(StringCache.Enabled);
+        }
+    }
+
+    public class RequestParamsTests
+    {
+        [Fact]
+        public void CreateReadsUrlDataConnectionAndHeadersByPosition()
+        {
+            var get = RequestParams.Create(new object[] { "u", "cs", "[{\"key\":\"FhirVersion\",\"value\":\"3\"}]" }, "default", false);
+            Assert.Equal(("u", (string)null, "cs", "3"), (get.Url, get.Data, get.ConnectionString, get.Headers["FhirVersion"]));
+
+            var post = RequestParams.Create(new object[] { "u", "d" }, "default", true);
+            Assert.Equal(("u", "d", "default", 0), (post.Url, post.Data, post.ConnectionString, post.Headers.Count));
+        }
+
+        [Fact]
+        public void CreateRejectsMissingOrTooManyParameters()
+        {
+            Assert.Throws<ArgumentException>(() => RequestParams.Create(null, "cs", false));
+            Assert.Throws<ArgumentException>(() => RequestParams.Create(new object[0], "cs", false));
+            Assert.Throws<ArgumentException>(() => RequestParams.Create(new object[] { "1", "2", "3", "4", "5" }, "cs", true));
+        }
+
+        [Fact]
+        public void HeadersSkipEmptyEntriesAndNeedValidJson()
+        {
+            var headers = RequestParams.HeadersFromString("[{\"key\":\"a\",\"value\":\"1\"},{\"key\":\"\",\"value\":\"2\"},{\"key\":\"b\"}]");
+            Assert.Equal(new[] { "a" }, headers.AllKeys);
+            Assert.Empty(RequestParams.HeadersFromString("{\"key\":\"a\"}"));
+            Assert.Empty(RequestParams.HeadersFromString(null));
+            Assert.Throws<ArgumentException>(() => RequestParams.HeadersFromString("not json"));
+        }
+    }
+
+    public class PoolTests
+    {
+        private class ListPool : ClinicalSystemList
+        {
+            public ListPool(AdapterType type, int minutes) : base(type, minutes) { }
+            public TimeSpan Expiry => CacheExpiry;
+        }
+
+        private class Switcher : AdapterSwitcher
+        {
+            public int Expiry => AdapterExpiryMinutes;
+        }
+
+        [Fact]
+        public void ListKeepsOneAdapterPerConnectionStringAndDropsFailures()
+        {
+            var pool = ClinicalSystemList.Create(AdapterType.InpsVision);
+            var first = pool.Add("adapter=InpsVision;user=a");
+            Assert.Same(first, pool.Add("adapter=InpsVision;user=a"));
+            Assert.NotSame(first, pool.Add("adapter=InpsVision;user=b"));
+
+            var failing = ClinicalSystemList.Create((AdapterType)99);
+            Assert.Throws<InvalidOperationException>(() => failing.Add("adapter=99"));
+            Assert.False(MemoryCache.Default.Contains("adapter=99"));
+        }
+
+        [Fact]
+        public void SingleInstanceIsSharedUntilAnotherConnectionStringComes()
+        {
+            var pool = ClinicalSystemSingleInstance.Create(AdapterType.TppSystmOne);
+            var first = pool.Add("adapter=TppSystmOne;user=a");
+            Assert.Same(first, pool.Add("adapter=TppSystmOne;user=a"));
+            var second = pool.Add("adapter=TppSystmOne;user=b");
+            Assert.NotSame(first, second);
+            Assert.NotSame(first, pool.Add("adapter=TppSystmOne;user=a"));
+            Assert.Equal(1, ((ClinicalSystemSingleInstance)pool).Count);
+        }
+
+        [Fact]
+        public void ExpiryIsReadWhenAPoolIsMade()
+        {
+            var switcher = new Switcher();
+            switcher.Config("adapterExpiry=30");
+            Assert.Equal(30, switcher.Expiry);
+            switcher.Config("adapterExpiry=soon");
+            Assert.Equal(0, switcher.Expiry);
+            Assert.Equal(TimeSpan.FromMinutes(1440), new ListPool(AdapterType.Mock, 0).Expiry);
+            Assert.Equal(TimeSpan.MaxValue, new ListPool(AdapterType.Mock, -1).Expiry);
+        }
+    }
+}
