@@ -34,6 +34,26 @@ namespace Edge.Tests
         }
 
         [Fact]
+        public async Task TheAppointmentAdapterAnswersThroughTheBookingService()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var server = new BookingService.Server(port, "slots.json", "u", "p");
+            server.Start();
+            try
+            {
+                var slots = (string)await _facade.Get(new object[] { "Slot?schedule=1&date=2025-06-03", $"adapter=Appointment;Address=http://127.0.0.1:{port};user=u;password=p;FhirVersion=3" });
+                Assert.Contains("\"id\":\"201\"", slots);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public async Task BadConnectionStringsAndHeadersGiveArgumentException()
         {
             await Assert.ThrowsAsync<ArgumentException>(() => _facade.Name("adapter=Nothing"));
