@@ -454,7 +454,7 @@ namespace EmisAdapter
                                                                         // message, which is mapped to an ArgumentException
                                                                         // for the caller. Any other failure is rethrown
                                                                         // unchanged.
-                                                                        if (fileNotFound.Message == "Object reference not set to an instance of an object")
+                                                                        if (fileNotFound.Message.Contains("Object reference not set to an instance of an object"))
                                                                         {
                                                                             throw new ArgumentException("The provided identifier was not found");
                                                                         }

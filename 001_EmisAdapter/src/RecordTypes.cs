@@ -15,9 +15,7 @@ namespace EmisAdapter
   public partial class IdentType
   {
     public string DBID;
-
     public string RefID;
-
     public string GUID;
 
     internal virtual IdentType ResponsibleUser { get; set; }
@@ -37,21 +35,13 @@ namespace EmisAdapter
   public class CodedItemBaseType : IdentType
   {
     public string AssignedDate;
-
     public IdentType AuthorID;
-
     public AuthorType OriginalAuthor;
-
     public StringCodeType Code;
-
     public StringCodeType TermID;
-
     public string DisplayTerm;
-
     public string DescriptiveText;
-
     public ProblemType Problem;
-
     [XmlArrayItem("Qualifier", IsNullable = false)]
     public List<QualifierType> QualifierList;
 
@@ -73,24 +63,19 @@ namespace EmisAdapter
   public class AuthorType
   {
     public IdentType User;
-
     public string SystemDate;
   }
 
   [XmlType(Namespace = "http://www.e-mis.com/emisopen/MedicalRecord")]
-  public enum StringCodeTypeScheme { READ2, SNOMED, EMIS }
+  public enum StringCodeTypeScheme { READ2, SNOMED }
 
   [XmlType(Namespace = "http://www.e-mis.com/emisopen/MedicalRecord")]
   public class StringCodeType
   {
     public string Value;
-
     public StringCodeTypeScheme Scheme;
-
     public string Term;
-
     public string MapCode;
-
     public string MapScheme;
 
     /// <summary>
@@ -113,13 +98,9 @@ namespace EmisAdapter
   public class IntegerCodeType
   {
     public string Value;
-
     public string Scheme;
-
     public string Term;
-
     public string MapCode;
-
     public string MapScheme;
   }
 
@@ -127,17 +108,11 @@ namespace EmisAdapter
   public class NumericValueType
   {
     public double Value;
-
     public string Units;
-
     public string Operator;
-
     public double NumericMinimum;
-
     [XmlIgnore] public bool NumericMinimumSpecified;
-
     public double NumericMaximum;
-
     [XmlIgnore] public bool NumericMaximumSpecified;
 
     public static NumericValueType Create(decimal? value, string units)
@@ -150,7 +125,6 @@ namespace EmisAdapter
   public class QualifierType
   {
     public IntegerCodeType Group;
-
     public IntegerCodeType QualifierItemID;
   }
 
@@ -158,9 +132,7 @@ namespace EmisAdapter
   public class ProblemType
   {
     public sbyte ProblemStatus;
-
     [XmlIgnore] public bool ProblemStatusSpecified;
-
     public sbyte Significance;
   }
 
@@ -200,17 +172,11 @@ namespace EmisAdapter
   public class InvestigationTypeBase : IdentType
   {
     public StringCodeType Code;
-
     public StringCodeType TermID;
-
     public string DisplayTerm;
-
     public string SpecimenID;
-
     public string SpecimenType;
-
     public string Abnormal;
-
     public string UserComment;
   }
 
@@ -219,11 +185,8 @@ namespace EmisAdapter
   public partial class InvestigationType : InvestigationTypeBase
   {
     public string AssignedDate;
-
     public IdentType AuthorID;
-
     public string DescriptiveText;
-
     [XmlArrayItem("Event", IsNullable = false)]
     public List<EventType> EventList;
 
@@ -236,7 +199,6 @@ namespace EmisAdapter
   public partial class PathologySpecimenType : IdentType
   {
     public string SpecimenType;
-
     [XmlArrayItem("Investigation", IsNullable = false)]
     public List<PathologyInvestigationType> EDIInvestigationList;
   }
@@ -245,7 +207,6 @@ namespace EmisAdapter
   public partial class PathologyTestType : InvestigationTypeBase
   {
     public NumericValueType NumericValue;
-
     [XmlArrayItem("RangeInformation", IsNullable = false)]
     public List<PathologyTestTypeRangeInformation> RangeInformationList;
   }
@@ -254,7 +215,6 @@ namespace EmisAdapter
   public class PathologyTestTypeRangeInformation
   {
     public string MinRange;
-
     public string MaxRange;
   }
 
@@ -265,24 +225,17 @@ namespace EmisAdapter
   public partial class RegistrationType : IdentType
   {
     public string Title;
-
     public string FirstNames;
-
     public string FamilyName;
-
     public string DateOfBirth;
 
     /// <summary>
     /// M, F, I (indeterminate) or U.
     /// </summary>
     public string Sex;
-
     public string NhsNumber;
-
     public AddressType Address;
-
     public IdentType RegisteredGpID;
-
     public IdentType UsualGpID;
 
     /// <summary>
@@ -339,15 +292,10 @@ namespace EmisAdapter
   public class AddressType
   {
     public string HouseNameFlat;
-
     public string Street;
-
     public string Village;
-
     public string Town;
-
     public string County;
-
     public string PostCode;
 
     public List<string> Lines() => new[] { HouseNameFlat, Street, Village }.Where(l => !string.IsNullOrEmpty(l)).ToList();
@@ -363,7 +311,6 @@ namespace EmisAdapter
   public class StatusType
   {
     public string Value;
-
     public string Description;
   }
 
@@ -392,13 +339,9 @@ namespace EmisAdapter
   public partial class PersonType : IdentType
   {
     public string Title;
-
     public string FirstNames;
-
     public string LastName;
-
     public string NationalCode;
-
     public string Role;
 
     public User CreatePractitioner()
@@ -420,7 +363,6 @@ namespace EmisAdapter
   public partial class LocationType : IdentType
   {
     public string LocationName;
-
     public IdentType LocationTypeID;
 
     /// <summary>

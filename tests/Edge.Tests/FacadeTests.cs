@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.Caching;
 using System.Threading.Tasks;
 using com.mireto.pyrusconnect.edge;
@@ -50,6 +51,23 @@ namespace Edge.Tests
             finally
             {
                 server.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task TheEmisWebAdapterAnswersThroughEmPacc()
+        {
+            Environment.SetEnvironmentVariable("EM_PACC_DATA", System.IO.Path.GetFullPath("EmPacc"));
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                var organisation = (string)await _facade.Get(new object[] { "Organization/5", "adapter=EmisWeb;OrgId=5;user=jcarter;password=Passw0rd;FhirVersion=3" });
+                Assert.Contains("\"resourceType\":\"Organization\"", organisation);
+                Assert.Equal("EmisWebAdapter", await _facade.Name("OrgId=5;user=jcarter;password=Passw0rd"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
 

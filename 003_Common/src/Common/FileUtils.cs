@@ -32,16 +32,15 @@ namespace Common
         }
 
         /// <summary>
-        /// Deletes the listed files that lie in the temporary folder; anything else is left alone.
+        /// Deletes the named files from the temporary folder; a path elsewhere only names its file.
         /// </summary>
         public static void ClearTemporaryFiles(IEnumerable<string> files)
         {
-            var folder = Path.GetFullPath(MireToTempFolder);
             foreach (var file in files ?? new string[0])
             {
                 if (string.IsNullOrEmpty(file)) continue;
-                var path = Path.GetFullPath(file);
-                if (path.StartsWith(folder, StringComparison.Ordinal) && File.Exists(path)) File.Delete(path);
+                var path = Path.Combine(MireToTempFolder, Path.GetFileName(file));
+                if (File.Exists(path)) File.Delete(path);
             }
         }
     }
