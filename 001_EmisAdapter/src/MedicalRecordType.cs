@@ -98,7 +98,7 @@ namespace EmisAdapter
         {
             options.EncounterDateFromFhir(condition.AssertedDate, null);
             var consultation = ConsultationType.Create(options,
-                ElementListTypeConsultationElement.Create(condition, options));
+                ElementListTypeConsultationElement.Create((DomainResource)condition, options));
             return Create(condition.Subject.GetIdentifier(), consultation, options);
         }
 
@@ -314,6 +314,7 @@ namespace EmisAdapter
 
                 foreach (var component in bpObservation.Component)
                 {
+                    options.IncRefId();
                     AddElement(list, ElementListTypeConsultationElement.Create(component, bpObservation, options));
                 }
             }
