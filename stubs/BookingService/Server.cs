@@ -20,6 +20,7 @@ namespace BookingService
     public class Server
     {
         private readonly HttpListener _listener = new HttpListener();
+        private volatile bool _stopped;
         private readonly List<JObject> _slots;
         private readonly Dictionary<string, JObject> _appointments = new Dictionary<string, JObject>();
         private readonly string _user;
@@ -50,6 +51,7 @@ namespace BookingService
 
         public void Stop()
         {
+            _stopped = true;
             _listener.Close();
         }
 
@@ -62,7 +64,7 @@ namespace BookingService
                 {
                     context = _listener.GetContext();
                 }
-                catch (Exception) when (!_listener.IsListening)
+                catch (Exception) when (_stopped)
                 {
                     return;
                 }
