@@ -23,6 +23,9 @@ namespace EM_PACC
         private static readonly ConcurrentDictionary<string, (PatientAccess Owner, XElement User)> Sessions =
             new ConcurrentDictionary<string, (PatientAccess Owner, XElement User)>();
 
+        // One practice per data folder for the whole process, as the server holds one whatever session asks.
+        private static readonly ConcurrentDictionary<string, Practice> Practices = new ConcurrentDictionary<string, Practice>();
+
         private readonly string _folder;
         private readonly HashSet<string> _loginIds = new HashSet<string>();
         private readonly XElement _organisation;
@@ -34,22 +37,20 @@ namespace EM_PACC
 
         public PatientAccess()
         {
-            _folder = Environment.GetEnvironmentVariable("EM_PACC_DATA");
-            if (string.IsNullOrEmpty(_folder) || !Directory.Exists(_folder))
+            var folder = Environment.GetEnvironmentVariable("EM_PACC_DATA");
+            if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
             {
-                throw new InvalidOperationException($"EM_PACC_DATA must name the data folder, not '{_folder}'");
+                throw new InvalidOperationException($"EM_PACC_DATA must name the data folder, not '{folder}'");
             }
 
-            _organisation = Load("Organisation.xml");
-            _users = Load("Users.xml");
-            _patients = Load("Patients.xml");
-            _configuration = Load("AppointmentConfiguration.xml");
-            _sessions = Load("AppointmentSessions.xml");
-            _slotLists = _sessions.Elements("AppointmentSession").ToDictionary(s => (int)s.Element("DBID"), s =>
-            {
-                var file = Path.Combine(_folder, "Slots", $"{(int)s.Element("DBID")}.xml");
-                return File.Exists(file) ? XElement.Load(file) : new XElement("SlotList");
-            });
+            _folder = Path.GetFullPath(folder);
+            var practice = Practices.GetOrAdd(_folder, f => new Practice(f));
+            _organisation = practice.Organisation;
+            _users = practice.Users;
+            _patients = practice.Patients;
+            _configuration = practice.Configuration;
+            _sessions = practice.Sessions;
+            _slotLists = practice.SlotLists;
         }
 
         /// <summary>
@@ -276,8 +277,6 @@ namespace EM_PACC
             return 1;
         }
 
-        private XElement Load(string name) => XElement.Load(Path.Combine(_folder, name));
-
         private static DateTime Date(string text) => DateTime.ParseExact(text ?? string.Empty, "dd/MM/yyyy", CultureInfo.InvariantCulture);
 
         private XElement Patient(string patientId)
@@ -375,6 +374,35 @@ namespace EM_PACC
                 new XElement("SessionName", (string)session.Element("Name")),
                 session.Element("Site"),
                 session.Element("HolderList"));
+        }
+
+        /// <summary>
+        /// The practice read from a data folder; its changes are kept in memory, under the lock of SlotLists.
+        /// </summary>
+        private sealed class Practice
+        {
+            public readonly XElement Organisation;
+            public readonly XElement Users;
+            public readonly XElement Patients;
+            public readonly XElement Configuration;
+            public readonly XElement Sessions;
+            public readonly Dictionary<int, XElement> SlotLists;
+
+            public Practice(string folder)
+            {
+                XElement Load(string name) => XElement.Load(Path.Combine(folder, name));
+
+                Organisation = Load("Organisation.xml");
+                Users = Load("Users.xml");
+                Patients = Load("Patients.xml");
+                Configuration = Load("AppointmentConfiguration.xml");
+                Sessions = Load("AppointmentSessions.xml");
+                SlotLists = Sessions.Elements("AppointmentSession").ToDictionary(s => (int)s.Element("DBID"), s =>
+                {
+                    var file = Path.Combine(folder, "Slots", $"{(int)s.Element("DBID")}.xml");
+                    return File.Exists(file) ? XElement.Load(file) : new XElement("SlotList");
+                });
+            }
         }
     }
 }

@@ -14,21 +14,31 @@ namespace EmisAdapter.Tests
 {
     /// <summary>
     /// Every EMIS job through EmisWebAdapter, built as the facade builds it, and the real Emis class
-    /// against the EM_PACC stand-in reading Data/EmPacc (session 501 on 15/01/2027 with slot 1001
-    /// free and slot 1002 booked for patient 1).
+    /// against the EM_PACC stand-in reading its own copy of Data/EmPacc (session 501 on 15/01/2027
+    /// with slot 1001 free and slot 1002 booked for patient 1).
     /// </summary>
-    public class EndToEndTests
+    public class EndToEndTests : IDisposable
     {
         private const string Credentials = "user=jcarter;password=Passw0rd";
         private const string BinaryId = "1.3F2504E0-4F89-41D3-9A0C-0305E82C3301";
         private const string SessionDate = "2027-01-15";
-        private static readonly string DataFolder = Path.Combine(AppContext.BaseDirectory, "Data", "EmPacc");
+        private static readonly string SourceFolder = Path.Combine(AppContext.BaseDirectory, "Data", "EmPacc");
+        private readonly string _dataFolder = Path.Combine(Path.GetTempPath(), "EmPacc" + Guid.NewGuid().ToString("N"));
 
         public EndToEndTests()
         {
-            Environment.SetEnvironmentVariable("EM_PACC_DATA", DataFolder);
+            // The stand-in keeps one practice per folder for the process, so each test changes its own copy.
+            foreach (var file in Directory.GetFiles(SourceFolder, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(_dataFolder, Path.GetRelativePath(SourceFolder, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            Environment.SetEnvironmentVariable("EM_PACC_DATA", _dataFolder);
             StringCache.Enabled = false;
         }
+
+        public void Dispose() => Directory.Delete(_dataFolder, true);
 
         private static EmisWebAdapter Adapter(string version, string credentials = Credentials)
             => new EmisWebAdapter(new EmisJsonConverter1(), $"adapter=EmisWeb;Address=127.0.0.1;OrgId=5;{credentials};FhirVersion={version}");
@@ -163,7 +173,7 @@ namespace EmisAdapter.Tests
             var binary = JObject.Parse(adapter.GetAttachment(url.Substring("Binary/".Length)));
 
             Assert.Equal("Binary", (string)binary["resourceType"]);
-            var expected = File.ReadAllBytes(Path.Combine(DataFolder, "Attachments", "3F2504E0-4F89-41D3-9A0C-0305E82C3301.txt"));
+            var expected = File.ReadAllBytes(Path.Combine(_dataFolder, "Attachments", "3F2504E0-4F89-41D3-9A0C-0305E82C3301.txt"));
             Assert.Equal(expected, Convert.FromBase64String((string)binary["content"]));
         });
 
@@ -178,21 +188,13 @@ namespace EmisAdapter.Tests
             var bundle = version == "1"
                 ? $"{{\"resourceType\":\"Bundle\",\"entry\":[{{\"id\":\"Encounter/e1\",\"content\":{encounter}}},{{\"id\":\"Condition/c1\",\"content\":{condition}}}]}}"
                 : $"{{\"resourceType\":\"Bundle\",\"type\":\"collection\",\"entry\":[{{\"resource\":{encounter}}},{{\"resource\":{condition}}}]}}";
-            var filed = Path.Combine(DataFolder, "Filed");
-            if (Directory.Exists(filed)) Directory.Delete(filed, true);
-            try
-            {
-                Adapter(version).AddToPatientRecord("1", bundle);
 
-                var xml = File.ReadAllText(Assert.Single(Directory.GetFiles(filed, "1_*.xml")));
-                Assert.Contains("<Consultation>", xml);
-                Assert.Contains("Wheeze at night", xml);
-                Assert.Contains("173A", xml);
-            }
-            finally
-            {
-                if (Directory.Exists(filed)) Directory.Delete(filed, true);
-            }
+            Adapter(version).AddToPatientRecord("1", bundle);
+
+            var xml = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_dataFolder, "Filed"), "1_*.xml")));
+            Assert.Contains("<Consultation>", xml);
+            Assert.Contains("Wheeze at night", xml);
+            Assert.Contains("173A", xml);
         });
 
         [Theory, InlineData("1"), InlineData("3")]
