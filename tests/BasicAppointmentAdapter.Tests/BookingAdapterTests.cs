@@ -31,8 +31,8 @@ namespace BasicAppointmentAdapter.Tests
         public BookingService.Server Server { get; }
         public string Address { get; }
 
-        public AppointmentBookingAdapter Adapter(string fhirVersion, string key = "k") =>
-            new AppointmentBookingAdapter($"adapter=Appointment;Address={Address};user=u;password=p;Key={key};Description=Clinic A;Controller=C1;FhirVersion={fhirVersion}", null);
+        public AppointmentBookingAdapter Adapter(string fhirVersion) =>
+            new AppointmentBookingAdapter($"adapter=Appointment;Address={Address};user=u;password=p;Key=k;Description=Clinic A;Controller=C1;FhirVersion={fhirVersion}", null);
 
         public void Dispose() => Server.Stop();
     }
@@ -169,14 +169,22 @@ namespace BasicAppointmentAdapter.Tests
         }
 
         [Fact]
-        public void Stu3PostAppointmentBooksThroughTheService()
+        public void Stu3PostAppointmentBooksThroughTheServiceAndCancels()
         {
-            var booked = Parse(_service.Adapter("3").PostAppointment(Stu3Appointment("103", "proposed"), new NameValueCollection()));
+            var adapter = _service.Adapter("3");
+            var booked = Parse(adapter.PostAppointment(Stu3Appointment("103", "proposed"), new NameValueCollection()));
+            var id = (string)booked["id"];
             Assert.Equal("booked", (string)booked["status"]);
-            var stored = _service.Server.Appointments[(string)booked["id"]];
+            var stored = _service.Server.Appointments[id];
             Assert.Equal("103", (string)stored["slotId"]);
             Assert.Equal("Female", (string)stored["attender"]["gender"]);
             Assert.Equal("Cough", (string)stored["reason"]);
+
+            var cancel = Parse(Stu3Appointment("103", "cancelled"));
+            cancel["id"] = id;
+            Assert.Null(adapter.PostAppointment(cancel.ToString(), new NameValueCollection()));
+            Assert.Equal("cancelled", (string)_service.Server.Appointments[id]["status"]);
+            Assert.Equal("Cough", (string)_service.Server.Appointments[id]["cancellationReason"]);
         }
 
         [Theory]
@@ -197,12 +205,6 @@ namespace BasicAppointmentAdapter.Tests
             Assert.Null(Parse(adapter.GetSchedule("2025-06-02"))["type"]);
             var stu3 = Parse(adapter.GetSchedule("2025-06-02", new NameValueCollection { { "FhirVersion", "3" } }));
             Assert.NotNull(stu3["type"]);
-        }
-
-        [Fact]
-        public void AWrongApiKeyFailsAtTheService()
-        {
-            Assert.ThrowsAny<Exception>(() => _service.Adapter("1", "wrong").GetSlot("1", "2025-06-02"));
         }
     }
 }

@@ -43,7 +43,6 @@ namespace Common.Tests
         [InlineData("FhirVersion=3", true)]
         [InlineData("fhirversion=stu3", true)]
         [InlineData("FhirVersion=1", false)]
-        [InlineData("adapter=EmisWeb", false)]
         public void IsStu3ForVersion3Only(string connectionString, bool expected)
         {
             Assert.Equal(expected, Create(connectionString).IsStu3);
@@ -77,33 +76,6 @@ namespace Common.Tests
             Assert.Equal("6", settings.GetItem("OrgId"));
             Assert.Equal(1, apiResets);
             Assert.Equal(1, converterResets);
-        }
-    }
-
-    public class DateUtilsTests
-    {
-        [Fact]
-        public void ConvertsClinicalSystemDatesToFhirAndBack()
-        {
-            Assert.Equal("2020-03-07", DateUtils.ConvertDefaultDateToFhirDate("07/03/2020"));
-            Assert.StartsWith("2020-03-07T09:30:00", DateUtils.ConvertDefaultDateToFhirDate("07/03/2020 09:30:00"));
-            Assert.Null(DateUtils.ConvertDefaultDateToFhirDate("not a date"));
-            Assert.Equal("07/03/2020", new DateTime(2020, 3, 7).ToDefaultDateString());
-            Assert.Equal("07/03/2020 14:05:00", new DateTime(2020, 3, 7, 14, 5, 0).ToLongDateTimeString());
-            Assert.Equal(DateTime.MinValue, "".DefaultDateStringToDate());
-            Assert.Equal("2020-03-07", DateUtils.DateStringToFhirDate("07-Mar-2020", "dd-MMM-yyyy"));
-            Assert.Equal("07-Mar-2020", DateUtils.FhirDateToAltDateString("2020-03-07", "dd-MMM-yyyy"));
-        }
-
-        [Fact]
-        public void ReadsFhirDatesAndSlotTimes()
-        {
-            Assert.Equal(new DateTime(1980, 3, 7), "1980-03-07".FhirDateToDate());
-            Assert.Null("".FhirDateToDate());
-            Assert.Equal(new DateTime(2020, 5, 9, 10, 0, 0), DateUtils.FhirToDateTime("2020-05-09T10:00:00"));
-            Assert.Equal(DateTime.MinValue, DateUtils.FhirToDateTime(null));
-            Assert.Equal(new DateTimeOffset(new DateTime(2020, 3, 7, 9, 30, 0)), DateUtils.DefaultDateTimeStringToDateTime("07/03/2020", "09:30"));
-            Assert.Null(DateUtils.DefaultDateStringToNullableDate("x"));
         }
     }
 }

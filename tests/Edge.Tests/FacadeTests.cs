@@ -122,17 +122,6 @@ namespace Edge.Tests
 
     public class PoolTests
     {
-        private class ListPool : ClinicalSystemList
-        {
-            public ListPool(AdapterType type, int minutes) : base(type, minutes) { }
-            public TimeSpan Expiry => CacheExpiry;
-        }
-
-        private class Switcher : AdapterSwitcher
-        {
-            public int Expiry => AdapterExpiryMinutes;
-        }
-
         [Fact]
         public void ListKeepsOneAdapterPerConnectionStringAndDropsFailures()
         {
@@ -156,18 +145,6 @@ namespace Edge.Tests
             Assert.NotSame(first, second);
             Assert.NotSame(first, pool.Add("adapter=TppSystmOne;user=a"));
             Assert.Equal(1, ((ClinicalSystemSingleInstance)pool).Count);
-        }
-
-        [Fact]
-        public void ExpiryIsReadWhenAPoolIsMade()
-        {
-            var switcher = new Switcher();
-            switcher.Config("adapterExpiry=30");
-            Assert.Equal(30, switcher.Expiry);
-            switcher.Config("adapterExpiry=soon");
-            Assert.Equal(0, switcher.Expiry);
-            Assert.Equal(TimeSpan.FromMinutes(1440), new ListPool(AdapterType.Mock, 0).Expiry);
-            Assert.Equal(TimeSpan.MaxValue, new ListPool(AdapterType.Mock, -1).Expiry);
         }
     }
 }

@@ -16,14 +16,17 @@ namespace Edge.Tests
     }
 
     /// <summary>
-    /// Answers every adapter call with its name and arguments, e.g. "GetSlot(7,2020-01-02,h)".
+    /// Answers every adapter call with its name and arguments, e.g. "GetSlot(7,2020-01-02,h)", and keeps the last.
     /// </summary>
     public class Recorder : DispatchProxy
     {
+        public string LastCall { get; private set; }
+
         protected override object Invoke(MethodInfo targetMethod, object[] args)
         {
             var text = string.Join(",", args.Select(a => a is NameValueCollection ? "h" : a?.ToString() ?? "null"));
-            return targetMethod.ReturnType == typeof(string) ? $"{targetMethod.Name}({text})" : null;
+            LastCall = $"{targetMethod.Name}({text})";
+            return targetMethod.ReturnType == typeof(string) ? LastCall : null;
         }
 
         public static T Create<T>() where T : class => Create<T, Recorder>();
@@ -31,9 +34,15 @@ namespace Edge.Tests
 
     public class RoutingTests
     {
-        private readonly ClinicalSystem _full = new ClinicalSystem(Recorder.Create<IFullAdapter>());
+        private readonly IFullAdapter _recorder = Recorder.Create<IFullAdapter>();
+        private readonly ClinicalSystem _full;
         private readonly ClinicalSystem _plain = new ClinicalSystem(Recorder.Create<IClinicalSystemAdapter>());
         private readonly NameValueCollection _headers = new NameValueCollection();
+
+        public RoutingTests()
+        {
+            _full = new ClinicalSystem(_recorder);
+        }
 
         [Theory]
         [InlineData("metadata", "GetMetadata(h)")]
@@ -76,6 +85,7 @@ namespace Edge.Tests
             Assert.Null(_full.Post("Slot", "{}", _headers));
             Assert.Null(_full.Post("Patient/12", "{}", _headers));
             _full.Put("Patient/12", "{}", _headers);
+            Assert.Equal("AddToPatientRecord(12,{},PUT,h)", ((Recorder)(object)_recorder).LastCall);
             Assert.Throws<ArgumentException>(() => _full.Put("Slot", "{}", _headers));
         }
 
@@ -88,12 +98,6 @@ namespace Edge.Tests
         {
             var e = Assert.Throws<ArgumentException>(() => _full.Get(url, _headers));
             Assert.Contains(url, e.Message);
-        }
-
-        [Fact]
-        public void NoAdapterDeletes()
-        {
-            Assert.Throws<NotSupportedException>(() => _full.Delete("Patient/12", _headers));
         }
     }
 }

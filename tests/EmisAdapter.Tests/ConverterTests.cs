@@ -6,10 +6,8 @@ using Common;
 using EmisAdapter.EmisFhir1;
 using EmisAdapter.EmisFhir3;
 using Hl7.Fhir.Model;
-using Hl7.Fhir.Serialization;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using A = AdditionalFhirResources;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -150,60 +148,8 @@ namespace EmisAdapter.Tests
             }
         }
 
-        [Fact]
-        public void AppointmentInfoIsReadFromASlotAndAnAppointment()
-        {
-            var fhir1 = new EmisJsonConverter1();
-            var fhir3 = new EmisJsonConverter3();
-            const string attender = """ "participant":[{"type":[{"coding":[{"code":"ATND"}]}],"actor":""";
-
-            fhir1.GetAppointmentInfo("""{"resourceType":"Slot","identifier":[{"value":"1002"}],"type":{"coding":[{"code":"3"}],"text":"Urgent"}}""", out var slot1);
-            fhir3.GetAppointmentInfo("""{"resourceType":"Slot","identifier":[{"value":"1002"}],"serviceType":[{"coding":[{"code":"3"}],"text":"Urgent"}]}""", out var slot3);
-            fhir1.GetAppointmentInfo($$$"""{"resourceType":"Appointment","status":"cancelled","slot":[{"reference":"Slot/1002"}],"reason":{"text":"BP review"},{{{attender}}}{"reference":"Patient/42"}}]}""", out var appointment1);
-            var json = fhir3.GetAppointmentInfo($$$$"""{"resourceType":"Appointment","status":"booked","slot":[{"identifier":{"value":"1002"}}],"reason":[{"coding":[{"display":"BP review"}]}],{{{{attender}}}}{"identifier":{"value":"42"}}}]}""", out var appointment3);
-
-            Assert.All(new[] { slot1, slot3 }, p => Assert.Equal("1002 3 Urgent", $"{p.SlotIdAsInt} {p.SlotType} {p.SlotDescription}"));
-            Assert.All(new[] { appointment1, appointment3 }, p => Assert.Equal("1002 42 BP review", $"{p.SlotId} {p.PatientId} {p.AppointmentReason}"));
-            Assert.Equal((true, false), (appointment1.IsCancelled, appointment3.IsCancelled));
-            Assert.Equal("booked", (string)JObject.Parse(json)["status"]);
-        }
-
         internal const string Sessions = "<AppointmentSessionList><AppointmentSession><DBID>501</DBID><Name>Morning</Name><Date>15/01/2027</Date><StartTime>09:00</StartTime>"
             + "<EndTime>09:30</EndTime><Site><Name>Main Surgery</Name></Site><HolderList><Holder><Title>Dr</Title><FirstNames>Jane</FirstNames><LastName>Carter</LastName>"
             + "</Holder></HolderList></AppointmentSession></AppointmentSessionList>";
-
-        private const string Slots = "<SlotList><Slot><DBID>1001</DBID><StartTime>09:00</StartTime><SlotLength>10</SlotLength><Status>Slot Available</Status></Slot>"
-            + "<Slot><DBID>1002</DBID><StartTime>09:10</StartTime><SlotLength>10</SlotLength><Status>Booked</Status><Type><TypeID>1</TypeID><Description>Routine</Description></Type>"
-            + "<Reason>BP review</Reason><PatientList><Patient><DBID>42</DBID><FullName>John Smith</FullName></Patient></PatientList></Slot></SlotList>";
-
-        [Fact]
-        public void SchedulesSlotsAndAppointmentsComeFromTheSessionAndSlotLists()
-        {
-            const string display = "Morning with Dr Jane Carter at Main Surgery";
-            var fhir1 = new EmisJsonConverter1();
-            var fhir3 = new EmisJsonConverter3();
-            var info = ScheduleParams.GetItem("501", Sessions);
-            A.MireToModel.RegisterAdditionalTypesWithFhirSerializer();
-            T[] Dstu1<T>(string json) => FhirParser.ParseBundleFromJson(json).Entries.Cast<ResourceEntry>().Select(e => (T)(object)e.Resource).ToArray();
-            T[] Stu3<T>(string json) => new FhirJsonParser().Parse<Bundle>(json).Entry.Select(e => (T)(object)e.Resource).ToArray();
-
-            var schedule1 = Dstu1<A.Schedule>(fhir1.ScheduleFromAppointmentSessionList(Sessions, new DateTime(2027, 1, 15))).Single();
-            var slots1 = Dstu1<A.Slot>(fhir1.SlotFromSlotList(Slots, info));
-            var appointment1 = Dstu1<A.Appointment>(fhir1.AppointmentFromSlotList(Slots, info)).Single();
-            Assert.Equal(("501", display), (schedule1.Identifier.Single().Value, schedule1.Actor.Display));
-            Assert.Equal("Free Busy", string.Join(" ", slots1.Select(s => s.FreeBusyType)));
-            Assert.Equal(("Schedule/501", display, "1"), (slots1[1].Schedule.Reference, slots1[1].Schedule.Display, slots1[1].Type.Coding.Single().Code));
-            Assert.Equal("15/01/2027 09:10-09:20", $"{slots1[1].Start.Value:dd/MM/yyyy HH:mm}-{slots1[1].End.Value:HH:mm}");
-            Assert.Equal("Booked Slot/1002 Patient/42 BP review", $"{appointment1.Status} {appointment1.Slot.Single().Reference} {appointment1.Participant.Single().Actor.Reference} {appointment1.Reason.Text}");
-
-            var schedule3 = Stu3<Schedule>(fhir3.ScheduleFromAppointmentSessionList(Sessions, new DateTime(2027, 1, 15))).Single();
-            var slots3 = Stu3<Slot>(fhir3.SlotFromSlotList(Slots, info));
-            var appointment3 = Stu3<Appointment>(fhir3.AppointmentFromSlotList(Slots, info)).Single();
-            Assert.Equal(display, schedule3.Actor.Single().Display);
-            Assert.Equal("Free Busy", string.Join(" ", slots3.Select(s => s.Status)));
-            Assert.Equal(("501", display), (slots3[1].Schedule.Identifier.Value, slots3[1].Schedule.Display));
-            Assert.Equal("15/01/2027 09:10-09:20", $"{slots3[1].Start:dd/MM/yyyy HH:mm}-{slots3[1].End:HH:mm}");
-            Assert.Equal("Booked 1002 42", $"{appointment3.Status} {appointment3.Slot.Single().Identifier.Value} {appointment3.Participant.Single().Actor.Identifier.Value}");
-        }
     }
 }

@@ -4,9 +4,12 @@ using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Common;
 using EmisAdapter.EmisFhir1;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -66,7 +69,7 @@ namespace EmisAdapter.Tests
         /// </summary>
         private static List<JObject> Resources(string version, string bundle)
         {
-            var json = JObject.Parse(bundle);
+            var json = JsonConvert.DeserializeObject<JObject>(bundle, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             Assert.Equal("Bundle", (string)json["resourceType"]);
             return json["entry"]?.Select(e => (JObject)e[version == "1" ? "content" : "resource"]).ToList() ?? new List<JObject>();
         }
@@ -175,26 +178,45 @@ namespace EmisAdapter.Tests
             Assert.Equal("Binary", (string)binary["resourceType"]);
             var expected = File.ReadAllBytes(Path.Combine(_dataFolder, "Attachments", "3F2504E0-4F89-41D3-9A0C-0305E82C3301.txt"));
             Assert.Equal(expected, Convert.FromBase64String((string)binary["content"]));
+            var e = Assert.Throws<ArgumentException>(() => adapter.GetAttachment("1.0C1A2B3D-0000-4000-8000-000000000000"));
+            Assert.Contains("The provided identifier was not found", e.Message);
         });
 
-        [Theory, InlineData("1"), InlineData("3")]
-        public void AddToPatientRecord_FilesTheConsultationAsEmisXml(string version) => EnGb(() =>
+        [Theory, InlineData("1", null), InlineData("3", null), InlineData("3", "PUT")]
+        public void AddToPatientRecord_FilesTheConsultationAsEmisXml(string version, string operation) => EnGb(() =>
         {
+            var letter = Convert.ToBase64String(Encoding.UTF8.GetBytes("Referral letter"));
             var encounter = "{\"resourceType\":\"Encounter\",\"id\":\"e1\",\"status\":\"finished\",\"subject\":{\"reference\":\"Patient/1\"},"
                             + "\"period\":{\"start\":\"2026-12-12T10:00:00+00:00\",\"end\":\"2026-12-12T10:10:00+00:00\"}}";
-            var condition = "{\"resourceType\":\"Condition\",\"id\":\"c1\",\"subject\":{\"reference\":\"Patient/1\"},"
-                            + (version == "1" ? "\"dateAsserted\":\"2026-12-12\",\"notes\":\"Wheeze at night\"," : "\"assertedDate\":\"2026-12-12\",\"note\":[{\"text\":\"Wheeze at night\"}],")
+            string Condition(string id, string note) => "{\"resourceType\":\"Condition\",\"id\":\"" + id + "\",\"subject\":{\"reference\":\"Patient/1\"},"
+                            + (version == "1" ? $"\"dateAsserted\":\"2026-12-12\",\"notes\":\"{note}\"," : $"\"assertedDate\":\"2026-12-12\",\"note\":[{{\"text\":\"{note}\"}}],")
                             + "\"code\":{\"coding\":[{\"system\":\"http://read.info/readv2\",\"code\":\"173A.\",\"display\":\"Exercise induced asthma\"}]}}";
-            var bundle = version == "1"
-                ? $"{{\"resourceType\":\"Bundle\",\"entry\":[{{\"id\":\"Encounter/e1\",\"content\":{encounter}}},{{\"id\":\"Condition/c1\",\"content\":{condition}}}]}}"
-                : $"{{\"resourceType\":\"Bundle\",\"type\":\"collection\",\"entry\":[{{\"resource\":{encounter}}},{{\"resource\":{condition}}}]}}";
+            var document = "{\"resourceType\":\"DocumentReference\",\"id\":\"d1\",\"type\":{\"text\":\"Letter\"},"
+                           + (version == "1" ? "\"masterIdentifier\":{\"label\":\"letter.txt\"},\"location\":\"Binary/b1\"}" : $"\"masterIdentifier\":{{\"value\":\"letter.txt\"}},\"content\":[{{\"attachment\":{{\"data\":\"{letter}\"}}}}]}}");
+            // With the PUT operation only the entries whose request is PUT are filed.
+            string Entry(string type, string id, string resource, string method) => version == "1"
+                ? $"{{\"id\":\"{type}/{id}\",\"content\":{resource}}}"
+                : $"{{\"resource\":{resource},\"request\":{{\"method\":\"{method}\",\"url\":\"{type}\"}}}}";
+            var entries = new[]
+            {
+                Entry("Encounter", "e1", encounter, "PUT"), Entry("Condition", "c1", Condition("c1", "Wheeze at night"), "PUT"),
+                Entry("Condition", "c2", Condition("c2", "Cough at night"), "POST"), Entry("DocumentReference", "d1", document, "PUT"),
+                version == "1" ? Entry("Binary", "b1", $"{{\"resourceType\":\"Binary\",\"id\":\"b1\",\"contentType\":\"text/plain\",\"content\":\"{letter}\"}}", null) : null
+            };
+            var bundle = "{\"resourceType\":\"Bundle\",\"entry\":[" + string.Join(",", entries.Where(e => e != null)) + "]}";
 
-            Adapter(version).AddToPatientRecord("1", bundle);
+            Adapter(version).AddToPatientRecord("1", bundle, operation);
 
-            var xml = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_dataFolder, "Filed"), "1_*.xml")));
+            var filed = Path.Combine(_dataFolder, "Filed");
+            var xml = File.ReadAllText(Assert.Single(Directory.GetFiles(filed, "1_*.xml")));
             Assert.Contains("<Consultation>", xml);
             Assert.Contains("Wheeze at night", xml);
             Assert.Contains("173A", xml);
+            Assert.Equal(operation == null, xml.Contains("Cough at night"));
+            XNamespace emis = "http://www.e-mis.com/emisopen/MedicalRecord";
+            var address = (string)XElement.Parse(xml).Descendants(emis + "Attachment").Single().Element(emis + "Address");
+            Assert.Equal("Referral letter", File.ReadAllText(Path.Combine(filed, address)));
+            Assert.False(File.Exists(Path.Combine(FileUtils.MireToTempFolder, address)));
         });
 
         [Theory, InlineData("1"), InlineData("3")]
@@ -224,6 +246,9 @@ namespace EmisAdapter.Tests
             var dated = adapter.GetSlot("501", SessionDate);
 
             Assert.Equal(new[] { "1001", "1002" }, Ids(version, dated, "Slot"));
+            var slots = Resources(version, dated);
+            Assert.Equal(version == "1" ? new[] { "FREE", "BUSY" } : new[] { "free", "busy" }, slots.Select(s => (string)s[version == "1" ? "freeBusyType" : "status"]));
+            Assert.StartsWith("2027-01-15T09:20:00", (string)slots[1]["end"]);
             Assert.Equal(dated, cached);
         });
 
@@ -253,7 +278,7 @@ namespace EmisAdapter.Tests
         [Theory, InlineData("1"), InlineData("3")]
         public void PostSlot_ChangesTheSlotType(string version) => EnGb(() =>
         {
-            var type = "{\"coding\":[{\"code\":\"2\"}],\"text\":\"Nurse clinic\"}";
+            var type = "{\"coding\":[{\"code\":\"2\"}],\"text\":\"Asthma review\"}";
             var slot = "{\"resourceType\":\"Slot\",\"identifier\":[{\"value\":\"1001\"}],"
                        + (version == "1" ? $"\"type\":{type}}}" : $"\"serviceType\":[{type}]}}");
             var adapter = Adapter(version);
@@ -261,7 +286,9 @@ namespace EmisAdapter.Tests
             ((IAppointmentAdapter2)adapter).PostSlot(slot, null);
 
             var slots = Resources(version, adapter.GetSlot("501", SessionDate));
-            Assert.Equal("2", (string)slots.Single(s => (string)s["id"] == "1001").SelectToken("$..coding[0].code"));
+            var changed = slots.Single(s => (string)s["id"] == "1001");
+            Assert.Equal("2", (string)changed.SelectToken("$..coding[0].code"));
+            Assert.Equal("Asthma review", (string)changed.SelectToken("$..coding[0].display"));
             Assert.Equal("1", (string)slots.Single(s => (string)s["id"] == "1002").SelectToken("$..coding[0].code"));
         });
 

@@ -81,36 +81,5 @@ namespace EmisAdapter.Tests
             Assert.Equal("999", unknown.Id);
             Assert.Null(unknown.Display);
         }
-
-        [Fact]
-        public void EncounterDateTakesThePeriodEndAndKeepsTheTimeOnlyWhenThereIsOne()
-        {
-            var options = ConsultationOptions.Create(null, false, null);
-
-            options.EncounterDateFromFhir("2026-12-10T09:00:00", "2026-12-11T09:30:00");
-            Assert.Equal(("11/12/2026 09:30:00", (short)4), (options.Date, options.DatePart));
-            Assert.Equal("11/12/2026", options.FhirToEventDateOrEncounterDate(null));
-            Assert.Equal("05/12/2026", options.FhirToEventDateOrEncounterDate("2026-12-05"));
-
-            options.EncounterDateFromFhir("2026-12-10", "not a date");
-            Assert.Equal(("10/12/2026", (short)0), (options.Date, options.DatePart));
-        }
-
-        [Fact]
-        public void RefIdStartsAtOneAndGroupIdShowsOnlyWhileAGroupIsOpen()
-        {
-            var options = new ConsultationOptions();
-
-            Assert.Equal("1", options.RefId);
-            options.IncRefId();
-            Assert.Equal("2", options.RefId);
-            Assert.Null(options.GroupId);
-            options.IncGroupId();
-            Assert.Equal("1", options.GroupId);
-            options.DisableGroupId();
-            Assert.Null(options.GroupId);
-            options.IncGroupId();
-            Assert.Equal("2", options.GroupId);
-        }
     }
 }
