@@ -223,6 +223,7 @@ namespace EmisAdapter
     {
       if (document.Invalid())
       {
+        options.DecRefId();
         return null;
       }
 

@@ -93,10 +93,12 @@ namespace EmisAdapter
             if (EmisApi.State == ApiState.LoggedOn) return;  // already logged on
 
             InitializeApi();
+
+            // Logon only runs when Initialise leaves the state at Initialized. This check turns a
+            // skipped or failed logon into an error before ExecInLoggedInSession calls back into
+            // InitializeAndLogon, which would otherwise run InitializeApi again without end.
+            if (EmisApi.State != ApiState.LoggedOn) throw new ApplicationException("API not logged on");
         
-            // ExecInLoggedInSession calls back into InitializeAndLogon. That inner call returns at
-            // once only if the Logon above left the API LoggedOn; otherwise it runs InitializeApi
-            // again.
             string ourUserInRole = ExecInLoggedInSession(EmisApi.GetCurrentUser);
             ApiSession.SetCurrentUser(ourUserInRole);
         
@@ -105,10 +107,6 @@ namespace EmisAdapter
             // The organisation is converted once per logon and kept on the session, so
             // organisation lookups need no further API call.
             ApiSession.ThisOrganisationAsFhir = XmlConverter.ToOrganization(ApiSession.ThisOrganisation);
-
-            // Logon only runs when Initialise leaves the state at Initialized. This final check
-            // turns a skipped or failed logon into an error instead of a later API failure.
-            if (EmisApi.State != ApiState.LoggedOn) throw new ApplicationException("API not logged on");
         }
 
         private void InitializeApi()

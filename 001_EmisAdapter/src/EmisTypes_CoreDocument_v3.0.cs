@@ -292,6 +292,7 @@ namespace EmisAdapter {
                 scheme = "READ2";
                 coding = codeableConcept.FindPreferredScheme(scheme);
             }
+            if (coding == null) throw new ArgumentException("The medication is coded in neither SNOMED nor READ2");
 
             return new IntegerCodeType()
             {

@@ -207,7 +207,7 @@ namespace EmisAdapter {
         private static sbyte GetEmisAllergyType(IExtendable extendable)
         {
             var result = (sbyte)0;
-            var code = extendable.GetCodingExtension("http://www.e-mis.com/emisopen/MedicalRecord/Allergy/AllergyType");
+            var code = extendable.GetCodingExtension("http://fhir.mireto.com/allergyType");
             if (code == null)
             {
                 return result;

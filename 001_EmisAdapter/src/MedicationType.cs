@@ -73,13 +73,13 @@ namespace EmisAdapter
 
 			string scheme = "SNOMED";
 			Coding coding = Fhir1.FhirUtils.FindPreferredScheme(codeableConcept, scheme);
-			// SNOMED is preferred and READ2 is the fallback; if neither is present, coding stays
-			// null and reading coding.Code throws.
+			// SNOMED is preferred and READ2 is the fallback; a drug coded in neither is refused.
 			if (coding == null)
 			{
 				scheme = "READ2";
 				coding = Fhir1.FhirUtils.FindPreferredScheme(codeableConcept, scheme);
 			}
+			if (coding == null) throw new ArgumentException("The medication is coded in neither SNOMED nor READ2");
 
 			return new IntegerCodeType()
 			{

@@ -110,7 +110,7 @@ namespace EmisAdapter
         private static Dictionary<string, object> MakeDictionary(XmlNode root)
         {
             var dict = new Dictionary<string, object>();
-            for (var node = root.FirstChild; node != null; node = node.NextSibling)
+            for (var node = root?.FirstChild; node != null; node = node.NextSibling)
             {
                 dict.Add(node.Name, node.InnerText);
             }

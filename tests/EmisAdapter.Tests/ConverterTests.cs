@@ -61,6 +61,10 @@ namespace EmisAdapter.Tests
             Assert.Equal("plan instance-order", $"{Find(resources, "M1")["intent"]} {Find(resources, "I1")["intent"]}");
             Assert.Equal("#N1 #T1", string.Join(" ", Find(resources, "R1")["result"].Select(r => r["reference"])));
             Assert.Equal("101 102", Ids(resources, "Practitioner"));
+
+            var entries = resources.Where(r => (string)r["resourceType"] is "Encounter" or "AllergyIntolerance").Select(r => $"{{\"resource\":{r}}}");
+            var filed = new EmisJsonConverter3().ToMedicalRecord(Clinician, $"{{\"resourceType\":\"Bundle\",\"entry\":[{string.Join(",", entries)}]}}", null);
+            Assert.Equal("1", Value(XElement.Parse(filed).Descendants(Emis + "Allergy").Single(), "AllergyType"));
         }
 
         [Fact]
@@ -109,6 +113,7 @@ namespace EmisAdapter.Tests
 
             Assert.Equal(("Cough", "10/12/2026"), (Value(elements[0], "Event/DisplayTerm"), Value(elements[0], "Event/AssignedDate")));
             Assert.Equal(("318135008", "28 tablet"), (Value(elements[3], "Medication/Drug/Preparation/Value"), Value(elements[3], "Medication/QuantityRepresentation")));
+            Assert.Throws<ArgumentException>(() => new EmisJsonConverter1().ToMedicalRecord(Clinician, bundle.Replace("\"SNOMED\"", "\"EMIS\""), null));
         }
 
         [Fact]
@@ -130,6 +135,7 @@ namespace EmisAdapter.Tests
             var elements = FiledElements(xml, "10/12/2026", null);
             Assert.Equal(("09/12/2026", "Amlodipine"), (Value(elements[3], "Medication/AssignedDate"), Value(elements[3], "Medication/Drug/Preparation/Term")));
             Assert.Equal("1672871000006114", Value(XElement.Parse(xml), "LocationTypeList/LocationType/RefID"));
+            Assert.Throws<ArgumentException>(() => converter.ToMedicalRecord(Clinician, bundle.Replace("http://snomed.info/sct", "EMIS"), null));
         }
 
         [Fact]

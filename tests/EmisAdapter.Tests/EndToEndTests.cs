@@ -266,13 +266,20 @@ namespace EmisAdapter.Tests
             Assert.Equal(dated, cached);
         });
 
-        [Theory, InlineData("1"), InlineData("3")]
-        public void PatientAppointments_AreTheSlotsBookedForThePatient(string version) => EnGb(() =>
+        [Theory, InlineData("1", true), InlineData("3", true), InlineData("1", false)]
+        public void PatientAppointments_AreTheSlotsBookedForThePatient(string version, bool holders) => EnGb(() =>
         {
+            if (!holders)
+            {
+                var sessions = XElement.Load(Path.Combine(_dataFolder, "AppointmentSessions.xml"));
+                sessions.Descendants("HolderList").Remove();
+                sessions.Save(Path.Combine(_dataFolder, "AppointmentSessions.xml"));
+            }
             var appointments = Adapter(version).DoGetAppointmentsForPatient("1", "01/01/2027", "31/01/2027");
 
             var appointment = Single(version, appointments, "Appointment");
             Assert.Equal("1002", (string)appointment.SelectToken("identifier[0].value"));
+            Assert.Equal(holders ? 2 : 1, appointment["participant"].Count());
         });
 
         [Theory, InlineData("1"), InlineData("3")]
@@ -327,6 +334,23 @@ namespace EmisAdapter.Tests
         {
             var e = Assert.Throws<InvalidOperationException>(() => Adapter("3", "Description=none").CurrentSession);
             Assert.Contains("user credentials required", e.Message);
+        });
+
+        /// <summary>
+        /// An adapter whose initialisation never reaches Initialized, so logon is skipped.
+        /// </summary>
+        private sealed class UninitialisedAdapter : EmisAdapterCommon
+        {
+            public UninitialisedAdapter() : base(new EmisJsonConverter1(), "adapter=EmisWeb;" + Credentials) { }
+
+            protected override void Initialise() { }
+        }
+
+        [Fact]
+        public void SkippedLogon_IsRefused() => EnGb(() =>
+        {
+            var e = Assert.Throws<ApplicationException>(() => new UninitialisedAdapter().CurrentSession);
+            Assert.Equal("API not logged on", e.Message);
         });
 
         [Fact]

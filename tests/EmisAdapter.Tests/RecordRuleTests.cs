@@ -72,10 +72,12 @@ namespace EmisAdapter.Tests
         public void ScheduleCacheNamesEachSessionAfterItsHolderAndSite()
         {
             var cache = ScheduleParams.MakeCache(ConverterTests.Sessions.Replace("</AppointmentSessionList>",
-                "<AppointmentSession><DBID>502</DBID><Name>Nurse</Name><Date>16/01/2027</Date></AppointmentSession></AppointmentSessionList>"));
+                "<AppointmentSession><DBID>502</DBID><Name>Nurse</Name><Date>16/01/2027</Date></AppointmentSession>"
+                + "<AppointmentSession><DBID>503</DBID><Name>Clinic</Name><Date>16/01/2027</Date><HolderList/></AppointmentSession></AppointmentSessionList>"));
 
             Assert.Equal("Morning with Dr Jane Carter at Main Surgery", cache["501"].Display);
             Assert.Equal("Nurse with  at ", cache["502"].Display);
+            Assert.Equal("Clinic with    at ", cache["503"].Display);
             Assert.Equal("15/01/2027", ScheduleParams.GetItem("501").DateStr);
             var unknown = ScheduleParams.GetItem("999");
             Assert.Equal("999", unknown.Id);

@@ -91,8 +91,9 @@ namespace EmisAdapter.EmisFhir1
             {
                 start = start.AddMinutes(time.Minutes());
             }
-            // The local date and time are converted to UTC using the machine's time zone.
-            return new DateTimeOffset(start).ToUniversalTime();
+            // The local date and time are converted to UTC using the machine's time zone; MinValue
+            // passes through, as no offset can be taken from it.
+            return start == DateTime.MinValue ? DateTimeOffset.MinValue : new DateTimeOffset(start).ToUniversalTime();
         }
 
         /// <summary>
@@ -144,7 +145,7 @@ namespace EmisAdapter.EmisFhir1
                     Status = AppointmentParticipantComponent.ParticipantStatus.Accepted,
                 }
             };
-            participants.AddRange(holderList.Elements("Holder").Select(ConsultantParticipant));
+            if (holderList != null) participants.AddRange(holderList.Elements("Holder").Select(ConsultantParticipant));
             return participants;
         }
 

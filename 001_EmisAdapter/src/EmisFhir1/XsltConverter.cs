@@ -46,11 +46,11 @@ namespace EmisAdapter.EmisFhir1
 
         private static XslCompiledTransform GetTransform(string resourceName)
         {
-            Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
+            using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
             // A resource name that does not match an embedded resource gives a null stream,
             // reported here with the name.
             if (stream == null) throw new NullReferenceException($"Failed to load resource {resourceName}");
-            var reader = new XmlTextReader(stream);
+            using var reader = new XmlTextReader(stream);
             var transform = new XslCompiledTransform();
             transform.Load(reader);
             return transform;

@@ -546,7 +546,7 @@ namespace EmisAdapter.EmisFhir3
         }
 
         private static string CleanXmlString(this string s) 
-            => string.IsNullOrEmpty(s) ? null : s.Replace("#xA;&#xD;", " ").Replace("\n\r", " ").Replace("\"", "`");
+            => string.IsNullOrEmpty(s) ? null : s.Replace("#xA;&#xD;", " ").Replace("\r\n", " ").Replace("\n", " ").Replace("\"", "`");
 
     private static List<Appointment.ParticipantComponent> AppointmentPatientList(
             this IEnumerable<XElement> patientList)
