@@ -60,7 +60,7 @@ namespace BasicAppointmentAdapter
             // The x-api-key header is added only when a "Key" setting is present; without one,
             // requests carry basic credentials only.
             var key = _connectionSettings.GetItem("Key");
-            if (key != null) api.Configuration.ApiKeyPrefix.Add("x-api-key", key);
+            if (key != null) api.Configuration.ApiKey.Add("x-api-key", key);
             return api;
         }
         #region Demographics
