@@ -35,11 +35,13 @@ namespace com.mireto.pyrusconnect.edge {
         }
 
         /// <summary>
-        /// If creation throws, the previous adapter and connection stay in place.
+        /// If creation throws, the previous adapter and connection stay in place. The new adapter is
+        /// returned even if a Reset has cleared it from the pool meanwhile.
         /// </summary>
         private IPlugin AddNewClinicalSystem(string connectionString) {
-            AddClinicalSystem(connectionString, CreateClinicalSystem(connectionString));
-            return _currentClinicalSystem;
+            var clinicalSystem = CreateClinicalSystem(connectionString);
+            AddClinicalSystem(connectionString, clinicalSystem);
+            return clinicalSystem;
         }
 
         protected override void AddClinicalSystem(string connectionString, IPlugin clinicalSystem) {
