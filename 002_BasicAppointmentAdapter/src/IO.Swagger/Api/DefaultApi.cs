@@ -71,8 +71,7 @@ namespace IO.Swagger.Api
                 var credentials = Encoding.UTF8.GetBytes(Configuration.Username + ":" + Configuration.Password);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(credentials));
             }
-            foreach (var header in Configuration.ApiKey)
-                request.Headers.Add(header.Key, Configuration.ApiKeyPrefix.TryGetValue(header.Key, out var prefix) ? prefix + " " + header.Value : header.Value);
+            foreach (var header in Configuration.ApiKey) request.Headers.Add(header.Key, header.Value);
             if (body != null)
                 request.Content = new StringContent(JsonConvert.SerializeObject(body, JsonSettings), Encoding.UTF8, "application/json");
 
