@@ -29,7 +29,7 @@ namespace BasicAppointmentAdapter
             Metadata = null;
             CurrentSession = null;
 
-            Utils.AsCinicalSystemProfile(Assembly.GetExecutingAssembly().GetName(), Diary.ProfileName);
+            Utils.AsClinicalSystemProfile(Assembly.GetExecutingAssembly().GetName(), Diary.ProfileName);
 
             var settings = new DbConnectionStringBuilder { ConnectionString = connectionString };
             // ResetConverter is handed over so the settings can rebuild the diary later, for

@@ -166,8 +166,8 @@ namespace EmisAdapter
 
     public AuthorType UserAsAuthorType()
     {
-      var iden = UserAsIdentityType();
-      return iden != null ? new AuthorType { User = iden } : null;
+      var identType = UserAsIdentityType();
+      return identType != null ? new AuthorType { User = identType } : null;
     }
 
     /// <summary>

@@ -45,7 +45,7 @@ namespace EmisAdapter
             // call, once User, Password and OrgId are known.
             EmisApi = new Emis(); // wait to create api to get the credentials and OrgId
 
-            Utils.AsCinicalSystemProfile(Assembly.GetExecutingAssembly().GetName(), "Emis");
+            Utils.AsClinicalSystemProfile(Assembly.GetExecutingAssembly().GetName(), "Emis");
         }
         //====================================
         //
@@ -417,8 +417,8 @@ namespace EmisAdapter
                                                                             addressExtension = EmisApi.GetPatientDemographics(PatientIdAsInteger(patientId));
                                                                         }
 
-                                                                        int fhirPatientId4 = PatientIdAsInteger(patientId);
-                                                                        string emisXml = EmisApi.GetMedicalRecord(fhirPatientId4);
+                                                                        int fhirPatientId = PatientIdAsInteger(patientId);
+                                                                        string emisXml = EmisApi.GetMedicalRecord(fhirPatientId);
                                                                         string result = XmlConverter.FromMedicalRecord(emisXml, ApiSession, addressExtension);
                                                                         return result;
                                                                     });
@@ -558,7 +558,7 @@ namespace EmisAdapter
             // The configuration is requested for today alone, with the same date as start and end.
             var date = DateUtils.ToDefaultDateString(DateTime.Now);
             return Execute("GetValueSet",
-                           () => XmlConverter.FromApointmentSlotTypeList(EmisApi.GetAppointmentConfiguration(date, date)));
+                           () => XmlConverter.FromAppointmentSlotTypeList(EmisApi.GetAppointmentConfiguration(date, date)));
         }
 
         string IClinicalSystemAdapter2.GetValueSet(string identifier, NameValueCollection headers)
@@ -699,12 +699,12 @@ namespace EmisAdapter
             return DoGetAppointment(availabilityParams);
         }
 
-        private string DoGetAppointment(ScheduleInfo availabityParams)
+        private string DoGetAppointment(ScheduleInfo availabilityParams)
         {
-            int appointmentSessionId = int.Parse(availabityParams.Id);
+            int appointmentSessionId = int.Parse(availabilityParams.Id);
             string slotsForSession = GetSlotsForSession(appointmentSessionId);
 
-            return XmlConverter.AppointmentFromSlotList(slotsForSession, availabityParams);
+            return XmlConverter.AppointmentFromSlotList(slotsForSession, availabilityParams);
         }
 
         // -------  Emis API Calls

@@ -115,13 +115,13 @@ namespace EmisAdapter {
 
         public override DomainResource ToFhir3(string patientId, string consultationId, string header)
         {
-            var fhir = AllergyIntollerance3(this, patientId, consultationId);
+            var fhir = AllergyIntolerance3(this, patientId, consultationId);
             AddReaction(fhir);
             AddEmisAllergyType(fhir);
             return fhir;
         }
 
-        public static AllergyIntolerance AllergyIntollerance3(CodedItemBaseType codedType, string patientId, string consultationId)
+        public static AllergyIntolerance AllergyIntolerance3(CodedItemBaseType codedType, string patientId, string consultationId)
         {
             var reference = codedType.ResponsibleUser.ResourceReference(FhirResourceReference.Practitioner);
             var result = new AllergyIntolerance
@@ -284,7 +284,7 @@ namespace EmisAdapter {
                 case EventTypeEventType.Item2:
                     return Condition3(patientId, consultationId);
                 case EventTypeEventType.Item11:
-                    return AllergyType.AllergyIntollerance3(this, patientId, consultationId);
+                    return AllergyType.AllergyIntolerance3(this, patientId, consultationId);
                 case EventTypeEventType.Item13:
                     return Immunization3(patientId, consultationId);
                 default:

@@ -17,7 +17,7 @@ namespace EmisAdapter
         string FromMatchedPatients(string matchedPatientsXml, string checkMatchesNhsNumber);
         string FromMedicalRecord(string medicalRecordXml, IClinicalSystemSession session, string demographics = null);
         string ToMedicalRecord(IUser user, string data, string operation);
-        string FromApointmentSlotTypeList(string appointmentConfigXml);
+        string FromAppointmentSlotTypeList(string appointmentConfigXml);
         string FromPatientAppointments(string appointmentXml, string patientId);
         IClinicalSystemAdapter ClinicalSystemAdapter { get; set; }
         string ScheduleFromAppointmentSessionList(string xml, DateTime date);

@@ -865,10 +865,10 @@ namespace EmisAdapter
         }
 
 
-        private void FixConsultation(ConsultationType consultatation)
+        private void FixConsultation(ConsultationType consultation)
         {
-            FixIdentType(consultatation.UserID);
-            consultatation.ElementList.ForEach(e => FixConsultationItem(e.Item));
+            FixIdentType(consultation.UserID);
+            consultation.ElementList.ForEach(e => FixConsultationItem(e.Item));
         }
 
         private void FixConsultationItem(IdentType item)

@@ -20,7 +20,7 @@ namespace EmisAdapter
         public string FromMatchedPatients(string matchedPatientsXml, string checkMatchesNhsNumber) => matchedPatientsXml;
         public string FromMedicalRecord(string medicalRecordXml, IClinicalSystemSession session, string demographics = null) => medicalRecordXml;
         public string ToMedicalRecord(IUser user, string data, string operation) => data;
-        public string FromApointmentSlotTypeList(string appointmentConfigXml) => appointmentConfigXml;
+        public string FromAppointmentSlotTypeList(string appointmentConfigXml) => appointmentConfigXml;
         public string FromPatientAppointments(string appointmentXml, string patientId) => appointmentXml;
         public string ScheduleFromAppointmentSessionList(string xml, DateTime date) => xml;
         public string SlotFromSlotList(string xml, ScheduleInfo scheduleInfo) => xml;

@@ -40,7 +40,7 @@ namespace com.mireto.pyrusconnect.edge {
             GetClinicalSystem(requestParams.ConnectionString).Delete(requestParams.Url, requestParams.Headers);
         }
 
-        protected abstract IPlugin GetClinicalSystem(string conncectionString);
+        protected abstract IPlugin GetClinicalSystem(string connectionString);
         protected abstract void AddClinicalSystem(string connectionString, IPlugin clinicalSystem);
 
         protected ClinicalSystemPool(AdapterType adapterType, int cacheExpiryMinutes) {

@@ -17,7 +17,6 @@ using Schedule = AdditionalFhirResources.Schedule;
 using Slot = IO.Swagger.Model.Slot;
 using Slots = IO.Swagger.Model.Slots;
 using AFR = AdditionalFhirResources;
-using OR = Hl7.Fhir.Model;
 
 namespace BasicAppointmentAdapter.Fhir1
 {
@@ -270,7 +269,7 @@ namespace BasicAppointmentAdapter.Fhir1
         {
             return string.IsNullOrEmpty(nhsNumber)
                 ? null
-                : new List<OR.Identifier>
+                : new List<Identifier>
                 {
                     FhirUtils.CreateIdentifier("http://www.datadictionary.nhs.uk/data_dictionary/attributes/n/nhs/nhs_number_de.asp", nhsNumber, "NHS")
                 };

@@ -75,8 +75,8 @@ namespace Common
         {
             var resources = new List<Resource>();
             var clinicalSession = session as ClinicalSystemSession;
-            AddIfAny(resources, clinicalSession?.CurrentUser.ToPractitioner());
-            AddIfAny(resources, clinicalSession?.ThisOrganisationAsFhir as Resource ?? clinicalSession?.ThisOrganisation.ToOrganization());
+            AddIfNotNull(resources, clinicalSession?.CurrentUser.ToPractitioner());
+            AddIfNotNull(resources, clinicalSession?.ThisOrganisationAsFhir as Resource ?? clinicalSession?.ThisOrganisation.ToOrganization());
             if (!string.IsNullOrEmpty(session.CurrentPatientId) && session.CurrentPatientId != "0")
             {
                 resources.Add(new Patient { Id = session.CurrentPatientId });
@@ -85,7 +85,7 @@ namespace Common
             return resources;
         }
 
-        private static void AddIfAny(List<Resource> resources, Resource resource)
+        private static void AddIfNotNull(List<Resource> resources, Resource resource)
         {
             if (resource != null) resources.Add(resource);
         }

@@ -26,7 +26,7 @@ namespace Common
 
         public static string ClinicalSystemVersion { get; private set; }
 
-        public static string AsCinicalSystemProfile(AssemblyName assemblyName, string profile)
+        public static string AsClinicalSystemProfile(AssemblyName assemblyName, string profile)
         {
             ClinicalSystemVersion = assemblyName.Version?.ToString();
             ClinicalSystemProfile = profile;

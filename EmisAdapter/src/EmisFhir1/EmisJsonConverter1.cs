@@ -69,11 +69,11 @@ namespace EmisAdapter.EmisFhir1
                 return;
             }
 
-            var patient = Utils.DeserialiseXml<MedicalRecordType>(xml);
-            medicalRecord.Registration = patient.Registration;
+            var demographics = Utils.DeserialiseXml<MedicalRecordType>(xml);
+            medicalRecord.Registration = demographics.Registration;
         }
 
-        public string FromApointmentSlotTypeList(string appointmentConfigXml)
+        public string FromAppointmentSlotTypeList(string appointmentConfigXml)
         {
             var slotTypeList = appointmentConfigXml.Fragment("SlotTypeList");
             if (!string.IsNullOrEmpty(slotTypeList))

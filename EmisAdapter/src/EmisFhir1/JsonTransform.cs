@@ -672,13 +672,13 @@ namespace EmisAdapter.EmisFhir1
 
             // Repeats allowed are set only for repeat prescriptions; acute and issue items never
             // carry a repeat count, even if AuthorisedIssue holds a value.
-            var numberOfRepearts = m.PrescriptionType == MedicationTypePrescriptionType.REPEAT ? Common.Utils.NullableInt(m.AuthorisedIssue) : null;
+            var numberOfRepeats = m.PrescriptionType == MedicationTypePrescriptionType.REPEAT ? Common.Utils.NullableInt(m.AuthorisedIssue) : null;
                         
             // When neither a quantity nor a repeat count is known, the whole dispense component is
             // omitted instead of sent empty.
-            return quantity == null && numberOfRepearts == null ? null : new MedicationPrescription.MedicationPrescriptionDispenseComponent()
+            return quantity == null && numberOfRepeats == null ? null : new MedicationPrescription.MedicationPrescriptionDispenseComponent()
             {
-                NumberOfRepeatsAllowed = numberOfRepearts,
+                NumberOfRepeatsAllowed = numberOfRepeats,
                 Quantity = quantity
             };
         }
@@ -733,7 +733,7 @@ namespace EmisAdapter.EmisFhir1
             };
         }
 
-        public static ResourceEntry CreateResourceEntry(this Resource resource, IdentType emisEntryIndentifier)
+        public static ResourceEntry CreateResourceEntry(this Resource resource, IdentType emisEntryIdentifier)
         {
             if (resource == null)
                 return null;
@@ -741,7 +741,7 @@ namespace EmisAdapter.EmisFhir1
             // An id taken from the GUID is kept; DBID is used only when no id was set, and then
             // the identifier must not be null.
             if (string.IsNullOrEmpty(resource.Id))
-                resource.Id = emisEntryIndentifier.DBID;
+                resource.Id = emisEntryIdentifier.DBID;
 
             return FhirUtils.CreateResourceEntry(resource);
         }

@@ -65,7 +65,7 @@ namespace EmisAdapter.EmisFhir1
                 Reason = Fhir1.FhirUtils.CreateCodeableConcept(element.Content("Reason")),
                 Status = Appointment.AppointmentStatus.Booked,
                 Start = new Instant(start),
-                End = new Instant(CaclulateEnd(start, element.ContentAsInteger("Duration"))),
+                End = new Instant(CalculateEnd(start, element.ContentAsInteger("Duration"))),
                 Slot = SlotReferenceList(id, element.Content("SessionName")),
                 Comment = Item(element, "Notes"),
                 Participant = Participants(patientId, element.Element("HolderList"))
@@ -117,7 +117,7 @@ namespace EmisAdapter.EmisFhir1
         /// A start at MinValue is passed through unchanged so no minutes are added to it; a missing
         /// duration gives an end equal to the start.
         /// </summary>
-        private static DateTimeOffset CaclulateEnd(DateTimeOffset start, int? duration)
+        private static DateTimeOffset CalculateEnd(DateTimeOffset start, int? duration)
         {
             return start == DateTimeOffset.MinValue ? start : start.AddMinutes(duration ?? 0);
         }

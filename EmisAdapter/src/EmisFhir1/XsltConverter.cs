@@ -69,8 +69,8 @@ namespace EmisAdapter.EmisFhir1
             var output = new MemoryStream();
             // The writer emits a UTF-8 byte order mark at the start of the output, which
             // Utf8ByteArrayToString removes.
-            var termWriter = new XmlTextWriter(output, Encoding.UTF8);
-            xsl.Transform(xmlReader, args, termWriter);
+            var xmlWriter = new XmlTextWriter(output, Encoding.UTF8);
+            xsl.Transform(xmlReader, args, xmlWriter);
             return Utf8ByteArrayToString(output.ToArray());
         }
 
@@ -78,12 +78,12 @@ namespace EmisAdapter.EmisFhir1
         /// By default the first three bytes are dropped as the UTF-8 byte order mark. The input
         /// must therefore hold at least three bytes, or the array length goes negative.
         /// </summary>
-        internal static string Utf8ByteArrayToString(byte[] characters, bool includeByteOrderMark = false)
+        internal static string Utf8ByteArrayToString(byte[] utf8Bytes, bool includeByteOrderMark = false)
         {
             var encoding = new UTF8Encoding();
-            if (includeByteOrderMark) return encoding.GetString(characters);
-            var bytes = new byte[characters.Length - 3];
-            Array.Copy(characters, 3, bytes, 0, bytes.Length);
+            if (includeByteOrderMark) return encoding.GetString(utf8Bytes);
+            var bytes = new byte[utf8Bytes.Length - 3];
+            Array.Copy(utf8Bytes, 3, bytes, 0, bytes.Length);
             return encoding.GetString(bytes);
         }
 

@@ -575,13 +575,13 @@ namespace EmisAdapter.EmisFhir3
                 fhirRoleName: "consultant");
         #endregion
 
-        public static Coding PreferredCoding(this CodeableConcept fhicodeableConcept, string scheme)
+        public static Coding PreferredCoding(this CodeableConcept codeableConcept, string scheme)
         {
             // Uncoded concepts give null. Otherwise the requested scheme is tried first, then
             // READ2 as the fallback.
-            if (FhirUtils3.IsNotCoded(fhicodeableConcept)) return null;
+            if (FhirUtils3.IsNotCoded(codeableConcept)) return null;
 
-            var code = FhirUtils3.FindPreferredScheme(fhicodeableConcept, scheme);
+            var code = FhirUtils3.FindPreferredScheme(codeableConcept, scheme);
             if (code != null)
                 return code;
 
@@ -589,7 +589,7 @@ namespace EmisAdapter.EmisFhir3
             if (scheme == "READ2")
                 return null;
 
-            return FhirUtils3.FindPreferredScheme(fhicodeableConcept, "READ2");
+            return FhirUtils3.FindPreferredScheme(codeableConcept, "READ2");
         }
     }
 }

@@ -91,7 +91,7 @@ namespace EmisAdapter.EmisFhir3
         /// <summary>
         /// Returns an empty string when the SlotTypeList fragment is missing or empty.
         /// </summary>
-        public string FromApointmentSlotTypeList(string appointmentConfigXml)
+        public string FromAppointmentSlotTypeList(string appointmentConfigXml)
         {
             var slotTypeList = appointmentConfigXml.Fragment("SlotTypeList");
             if (!string.IsNullOrEmpty(slotTypeList))
@@ -160,12 +160,12 @@ namespace EmisAdapter.EmisFhir3
         /// and Elements lookups match. Null or empty XML yields an empty bundle rather than calling
         /// fn.
         /// </summary>
-        public string BundleFromXmlList(Func<string, object, Bundle> fn, string xml, object s)
+        public string BundleFromXmlList(Func<string, object, Bundle> fn, string xml, object argument)
         {
             xml = xml?.Replace(
                 "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.e-mis.com/emisopen/MedicalRecord\"",
                 string.Empty);
-            var bundle = string.IsNullOrEmpty(xml) ? FhirUtils3.EmptyBundle("Emis") : fn(xml, s);
+            var bundle = string.IsNullOrEmpty(xml) ? FhirUtils3.EmptyBundle("Emis") : fn(xml, argument);
             return bundle.ToJson();
         }
 
@@ -174,9 +174,9 @@ namespace EmisAdapter.EmisFhir3
             return ProcessXmlList(CreatePatientAppointment, "PatientAppointmentList", "Appointment", xml, patientId);
         }
 
-        private static Bundle ScheduleBundle(string xml, object obj)
+        private static Bundle ScheduleBundle(string xml, object date)
         {
-            return ProcessXmlList(CreateSchedule, "AppointmentSessionList", "AppointmentSession", xml, obj);
+            return ProcessXmlList(CreateSchedule, "AppointmentSessionList", "AppointmentSession", xml, date);
         }
 
         private static Bundle SlotBundle(string xml, object scheduleInfo)
@@ -191,13 +191,13 @@ namespace EmisAdapter.EmisFhir3
             return ProcessXmlList(CreateAppointment, "SlotList", "Slot", xml, scheduleInfo);
         }
 
-        private static Bundle ProcessXmlList(Func<XElement, object, Hl7.Fhir.Model.Resource> fn, string listName, string itemName, string xml, object obj)
+        private static Bundle ProcessXmlList(Func<XElement, object, Hl7.Fhir.Model.Resource> fn, string listName, string itemName, string xml, object argument)
         {
             var elements = xml.Fragment(listName).Elements(itemName);
             var bundle = FhirUtils3.EmptyBundle("Emis");
             // Converters may return null for an element they cannot map; those are skipped, so a
             // bundle can have fewer entries than the list has items.
-            foreach (var entry in elements.Select(e => fn(e, obj)).Where(e => e != null))
+            foreach (var entry in elements.Select(e => fn(e, argument)).Where(e => e != null))
             {
                 bundle.AddResourceEntry(entry);
             }
