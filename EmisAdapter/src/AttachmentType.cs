@@ -41,7 +41,7 @@ namespace EmisAdapter
     public static AttachmentType Create(DocumentReference document, Binary binary, ConsultationOptions options)
     {
       string file = FileUtils.CreateTempFileFromBinary(binary.Content, document.MasterIdentifier.Label);
-      string title = (document.Type.DisplayValue() ?? "API attachment");
+      string title = document.Type.DisplayValue() ?? "API attachment";
 
       return new AttachmentType
       {
@@ -87,7 +87,7 @@ namespace EmisAdapter
         ? new DocumentReference.ContextComponent { Encounter = FhirUtils3.ResourceReference(FhirResourceReference.Encounter, consultationId) }
         : null;
 
-      var documentRef = new DocumentReference
+      return new DocumentReference
       {
         Id = Utils.StripGuid(GUID),
         MasterIdentifier = FhirUtils3.CreateIdentifier("http://www.e-mis.com/emisopen/MedicalRecord/IdentType/GUID", GUID),
@@ -111,8 +111,6 @@ namespace EmisAdapter
         },
         Context = context
       };
-
-      return documentRef;
     }
   }
 }

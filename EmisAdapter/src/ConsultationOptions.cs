@@ -47,7 +47,7 @@ namespace EmisAdapter
 
     public string EventDateOrEncounterDate(DateTimeOffset? eventDate)
     {
-      return EventDateOrEncounterDate(eventDate.GetValueOrDefault().DateTime); ;
+      return EventDateOrEncounterDate(eventDate.GetValueOrDefault().DateTime);
     }
 
     public void EncounterDateFromFhir(string start, string end = null)

@@ -112,7 +112,7 @@ namespace EmisAdapter
 
     public override DomainResource ToFhir3(string patientId, string consultationId = null, string header = null)
     {
-      var encounter = new Encounter
+      return new Encounter
       {
         Id = Utils.StripGuid(GUID),
         Status = Encounter.EncounterStatus.Finished,
@@ -121,7 +121,6 @@ namespace EmisAdapter
         Participant = CreateParticipantList(),
         Location = CreateLocationList()
       };
-      return encounter;
     }
 
     private List<Encounter.ParticipantComponent> CreateParticipantList()

@@ -84,10 +84,9 @@ namespace EmisAdapter
 
     private static string HeaderExtension(IExtendable resource)
     {
-      string value = FhirUtils.GetExtension(resource, "http://www.e-mis.com/emisopen/MedicalRecord/ElementListType/ConsultationElement/Header") is FhirString str
+      return FhirUtils.GetExtension(resource, "http://www.e-mis.com/emisopen/MedicalRecord/ElementListType/ConsultationElement/Header") is FhirString str
         ? str.Value
         : "Comment";   // default when header not known
-      return value;
     }
 
     public static ElementListTypeConsultationElement Create(Condition condition, ConsultationOptions options)

@@ -43,7 +43,7 @@ namespace EmisAdapter
         {
             // A second call keeps the existing COM object and its session; only the first call, or
             // a call after Reset, creates a new one.
-            var apiIsInitialised = (dynamic)_api != null;
+            var apiIsInitialised = _api != null;
             if (apiIsInitialised)
             {
                 return;
@@ -307,8 +307,7 @@ namespace EmisAdapter
             try
             {
                 Start("GetAppointmentConfiguration");
-                dynamic api = _api;
-                var status = (int)api.GetAppointmentConfiguration(SessionId, startDate, endDate, out reply, out outcome, out errorMsg);
+                var status = (int)_api.GetAppointmentConfiguration(SessionId, startDate, endDate, out reply, out outcome, out errorMsg);
                 CheckForException(status, errorMsg, outcome);
             }
             finally
@@ -325,8 +324,7 @@ namespace EmisAdapter
             try
             {
                 Start("GetPatientAppointments");
-                dynamic api = _api;
-                var status = (int)api.GetPatientAppointments(SessionId, patientId, startDate, endDate, out reply, out outcome, out errorMsg);
+                var status = (int)_api.GetPatientAppointments(SessionId, patientId, startDate, endDate, out reply, out outcome, out errorMsg);
                 CheckForException(status, errorMsg, outcome, new[] { 1, 3 });
             }
             finally
@@ -343,10 +341,9 @@ namespace EmisAdapter
             try
             {
                 Start(MethodGetAppointmentSessions);
-                dynamic api = _api;
                 // The same date is passed as start and end, so sessions for just that one day are
                 // requested.
-                var status = (int)api.GetAppointmentSessions(SessionId, 0, "", date, date, out reply, out outcome, out errorMsg);
+                var status = (int)_api.GetAppointmentSessions(SessionId, 0, "", date, date, out reply, out outcome, out errorMsg);
                 CheckForException(status, errorMsg, outcome, new[] { 1, 3 });
             }
             finally
@@ -363,8 +360,7 @@ namespace EmisAdapter
             try
             {
                 Start(MethodGetSlotsForSession);
-                dynamic api = _api;
-                var status = (int)api.GetSlotsForSession(SessionId, appointmentSessionId, out reply, out outcome, out errorMsg);
+                var status = (int)_api.GetSlotsForSession(SessionId, appointmentSessionId, out reply, out outcome, out errorMsg);
                 CheckForException(status, errorMsg, outcome);
             }
             catch (InvalidOperationException ex)
@@ -395,8 +391,7 @@ namespace EmisAdapter
             try
             {
                 Start("SetSlotType");
-                dynamic api = _api;
-                var status = (int)api.SetSlotType(SessionId, slotId, slotType, text, out outcome, out errorMsg);
+                var status = (int)_api.SetSlotType(SessionId, slotId, slotType, text, out outcome, out errorMsg);
                 CheckForException(status, errorMsg, outcome);
             }
             finally
@@ -413,9 +408,8 @@ namespace EmisAdapter
             try
             {
                 Start("BookAppointment");
-                dynamic api = _api;
                 // The last string argument is always passed as empty.
-                var status = (int)api.BookAppointment(SessionId, slotId, patientId, reason, userId, string.Empty, out reply, out outcome, out errorMsg); // patient can be empty first pass
+                var status = (int)_api.BookAppointment(SessionId, slotId, patientId, reason, userId, string.Empty, out reply, out outcome, out errorMsg); // patient can be empty first pass
                 CheckForException(status, errorMsg, outcome);
             }
             catch (FormatException)
@@ -435,8 +429,7 @@ namespace EmisAdapter
             try
             {
                 Start("CancelAppointment");
-                dynamic api = _api;
-                var status = (int)api.CancelAppointment(SessionId, slotId, patientId, out outcome, out errorMsg);
+                var status = (int)_api.CancelAppointment(SessionId, slotId, patientId, out outcome, out errorMsg);
                 CheckForException(status, errorMsg, outcome);
             }
             finally

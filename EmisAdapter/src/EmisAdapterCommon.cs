@@ -373,8 +373,7 @@ namespace EmisAdapter
 
             string result = EmisApi.GetMatchedPatient(searchString);
 
-            string bundle = XmlConverter.FromMatchedPatients(result, checkstr);
-            return bundle;
+            return XmlConverter.FromMatchedPatients(result, checkstr);
         }
 
         //====================================
@@ -392,8 +391,7 @@ namespace EmisAdapter
                                                                                 int fhirPatientId = PatientIdAsInteger(patientId);
 
                                                                                 string emisXml = EmisApi.GetPatientDemographics(fhirPatientId);
-                                                                                string result = XmlConverter.FromMedicalRecord(emisXml, ApiSession, null);
-                                                                                return result;
+                                                                                return XmlConverter.FromMedicalRecord(emisXml, ApiSession, null);
                                                                             });
         string IClinicalSystemAdapter2.GetPatientDemographics(string patientId, NameValueCollection headers)
         {
@@ -419,8 +417,7 @@ namespace EmisAdapter
 
                                                                         int fhirPatientId = PatientIdAsInteger(patientId);
                                                                         string emisXml = EmisApi.GetMedicalRecord(fhirPatientId);
-                                                                        string result = XmlConverter.FromMedicalRecord(emisXml, ApiSession, addressExtension);
-                                                                        return result;
+                                                                        return XmlConverter.FromMedicalRecord(emisXml, ApiSession, addressExtension);
                                                                     });
 
         //-----FHIR.Binary-----
@@ -585,8 +582,7 @@ namespace EmisAdapter
                                                               ScheduleParams.MakeCache(sessions);
 
                                                               // Return a bundle, the Availability is in a schedule.Extension
-                                                              var result = XmlConverter.ScheduleFromAppointmentSessionList(sessions, searchDay);
-                                                              return result;
+                                                              return XmlConverter.ScheduleFromAppointmentSessionList(sessions, searchDay);
                                                           });
 
         string IAppointmentAdapter2.GetSchedule(string date, NameValueCollection headers)
@@ -746,7 +742,6 @@ namespace EmisAdapter
 
         public void PostAppointment(string data)
         {
-            string _;
             DoPostAppointment(data, out _);
         }
 
@@ -834,9 +829,7 @@ namespace EmisAdapter
 
                                 // No NHS number check string applies here, so every changed
                                 // patient in the result is converted.
-                                string bundle = XmlConverter.FromMatchedPatients(result, null);
-
-                                return bundle;
+                                return XmlConverter.FromMatchedPatients(result, null);
                             });
 
         }

@@ -226,7 +226,7 @@ namespace EmisAdapter {
             notes.AddAnnotation("RxText", RxText);
             notes.AddAnnotation("Advice", Advice);
 
-            return (notes.Any()) ? notes : null;
+            return notes.Any() ? notes : null;
         }
 
         private List<Hl7.Fhir.Model.Dosage> DosageAsList()
@@ -261,7 +261,7 @@ namespace EmisAdapter {
         {
             if(this.PrescriptionType != MedicationTypePrescriptionType.ACUTE)
             {
-                return (isRepeatIssue) 
+                return isRepeatIssue 
                     ? Hl7.Fhir.Model.MedicationRequest.MedicationRequestIntent.InstanceOrder
                     : Hl7.Fhir.Model.MedicationRequest.MedicationRequestIntent.Plan;
             }

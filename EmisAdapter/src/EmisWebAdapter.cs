@@ -40,7 +40,7 @@ namespace EmisAdapter
 
         public static IEmisXmlConverter Create(ConnectionSettings settings)
         {
-            return settings.IsStu3 ? (IEmisXmlConverter)new EmisJsonConverter3() : new EmisJsonConverter1();
+            return settings.IsStu3 ? new EmisJsonConverter3() : new EmisJsonConverter1();
         }
     }
 }

@@ -604,7 +604,7 @@ namespace EmisAdapter
         {
             if (Registration == null) return;
             if (session != null) Registration.Organisation = session.ThisOrganisationAsFhir as Organization;
-            AddToBundle(Registration.ToFhirResourceEntry(PatientID, (StatusType)RegistrationStatus?.CurrentStatus),
+            AddToBundle(Registration.ToFhirResourceEntry(PatientID, RegistrationStatus?.CurrentStatus),
                 Registration.CareProvider);
         }
 
@@ -836,7 +836,7 @@ namespace EmisAdapter
             InvestigationList.ForEach(i => FixIdentType(i.AuthorID));
             AllergyList.ForEach(i=>FixIdentType(i.AuthorID));
             MedicationList.ForEach(i => FixIdentType(i.AuthorisedUserID));
-            IssueList.ForEach(i => FixIdentType((i.AuthorisedUserID)));
+            IssueList.ForEach(i => FixIdentType(i.AuthorisedUserID));
             AttachmentList.ForEach(i => FixIdentType(i.AuthorID));
             EDIPathologyReportList.ForEach(p => FixIdentType(p.CurrentOwner));
         }

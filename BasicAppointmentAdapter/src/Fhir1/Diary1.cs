@@ -37,7 +37,7 @@ namespace BasicAppointmentAdapter.Fhir1
             _defaultSchedule = DefaultSchedule();
         }
 
-        public static new IDiary Create(IDefaultApi api, string serviceDescription, string controllerGuid) 
+        public static IDiary Create(IDefaultApi api, string serviceDescription, string controllerGuid) 
             => new Diary1(api, serviceDescription, controllerGuid);
 
         /// <summary>

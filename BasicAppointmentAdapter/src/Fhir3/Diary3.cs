@@ -108,17 +108,16 @@ namespace BasicAppointmentAdapter.Fhir3
             // The id comes from the appointment identifier scheme when present, otherwise from the
             // resource id; the first reason text becomes either the reason or the cancellation
             // reason.
-            var result = new Appointment {
+            return new Appointment {
                 Id = FhirUtils3.GetValue(appointment.Identifier, AppointmentIdentifierScheme) ?? appointment.Id,
                 SlotId = FhirUtils3.GetFirstIdentifier(appointment.Slot),
-                Status = isCancelled ? (Appointment.StatusEnum?)Appointment.StatusEnum.Cancelled : (Appointment.StatusEnum?)Appointment.StatusEnum.Booked,
+                Status = isCancelled ? Appointment.StatusEnum.Cancelled : Appointment.StatusEnum.Booked,
                 Attender = GetPerson(appointment),
                 Referrer = FhirUtils3.GetFirstIdentifier(appointment.Participant, "REF"),
                 Start = appointment.Start?.UtcDateTime,
                 Reason = isCancelled ? null : reason,
                 CancellationReason = isCancelled ? reason : null
             };
-            return result;
         }
 
         private static IO.Swagger.Model.Person GetPerson(Hl7.Fhir.Model.DomainResource appointment)
@@ -206,8 +205,7 @@ namespace BasicAppointmentAdapter.Fhir3
             };
             // End is Start plus SlotLength minutes, for example 09:00 plus 15 gives 09:15; a
             // missing length gives a zero-length slot, and a missing start leaves End null.
-            var end = slot.Start?.AddMinutes(slot.SlotLength ?? 0);
-            result.End = end;
+            result.End = slot.Start?.AddMinutes(slot.SlotLength ?? 0);
             result.Meta = DecorateDataControl(slot.AvailabilityId);
 
             return result;

@@ -103,7 +103,7 @@ namespace EmisAdapter.EmisFhir1
                                                      Display = a.slotType.Content("Display"),
                                                  })
                                     .ToList();
-            var valueSet = new ValueSet
+            return new ValueSet
                            {
                                Identifier = "slotType",
                                Name = "Appointment slot types",
@@ -115,7 +115,6 @@ namespace EmisAdapter.EmisFhir1
                                             Concept = concepts,
                                         },
                            };
-            return valueSet;
         }
 
         /// <summary>

@@ -173,9 +173,8 @@ namespace EmisAdapter.EmisFhir1
                 Performer = e.ResponsibleUser.ToPractitionerList(),
             };
 
-            var retVal = observation;
             if (e.NumericValue != null)
-                retVal.Value = new Quantity()
+                observation.Value = new Quantity()
                 {
                     Value = Convert.ToDecimal(e.NumericValue.Value),
                     Units = e.NumericValue.Units,
@@ -187,7 +186,7 @@ namespace EmisAdapter.EmisFhir1
                 observation.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/observationGroup", e.GroupID));
 
             observation.AddAssociatedEncounter(consultationId);
-            return retVal;
+            return observation;
         }
 
         private static List<ResourceReference> ToPractitionerList(this IdentType emisIdentifier)
@@ -209,22 +208,21 @@ namespace EmisAdapter.EmisFhir1
                 Encounter = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Encounter, consultationId),
             };
 
-            var retVal = condition;
             if (e.Problem != null)
             {
-                retVal.Severity = SignificanceToCodeableConcept(e.Problem);
+                condition.Severity = SignificanceToCodeableConcept(e.Problem);
 
                 // The null-conditional chain means no status coding is added when the concept has
                 // no coding list.
-                retVal.Code?.Coding?.Add(ProblemToCoding(e.Problem));
+                condition.Code?.Coding?.Add(ProblemToCoding(e.Problem));
                 // Only problem status 1 gets the activeProblem extension; other statuses get no
                 // extension, not a false one.
                 if (e.Problem.ProblemStatus == 1)
                 {
-                    retVal.AddExtension("http://fhir.mireto.com/activeProblem", new FhirBoolean(true));
+                    condition.AddExtension("http://fhir.mireto.com/activeProblem", new FhirBoolean(true));
                 }
             }
-            return retVal;
+            return condition;
         }
 
 
@@ -245,23 +243,22 @@ namespace EmisAdapter.EmisFhir1
                 Prescriber = CreateNameValueResourceReference(FhirResourceReference.Practitioner, m.ResponsibleUser),
                 DateWritten = Common.DateUtils.ConvertDefaultDateToFhirDate(m.AssignedDate),
                 Patient = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
-                Medication = medication == null ? CreateResourceReference((MedicationTypeDrug)m.Drug) : FhirUtils.MedicationReference(medication),
+                Medication = medication == null ? CreateResourceReference(m.Drug) : FhirUtils.MedicationReference(medication),
                 DosageInstruction = CreateDosageInstructionComponent(m),
                 Encounter = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Encounter, consultationId),
                 Dispense = DispenseInformation(m),
                 Status = CreateMedicationPrescriptionStatus(m),
             };
 
-            var retVal = medicationPrescription;
-            AddPrescriptionTypeExtension(retVal, m);
-            AddLastIssueExtension(retVal, m);
+            AddPrescriptionTypeExtension(medicationPrescription, m);
+            AddLastIssueExtension(medicationPrescription, m);
 
             // The prescription is always first; the Medication follows only when a coded drug
             // produced one.
             if (medication != null)
-                return new Resource[] { retVal, medication };
+                return new Resource[] { medicationPrescription, medication };
 
-            return new Resource[] { retVal };
+            return new Resource[] { medicationPrescription };
         }
 
         private static void AddPrescriptionTypeExtension(IExtendable resource, MedicationType m)
@@ -315,7 +312,7 @@ namespace EmisAdapter.EmisFhir1
         {
             // The shared builder sets the common fields; the code list extension is added
             // afterwards from the event's own codes.
-            Resource resource = CreateAllergyIntolerance((CodedItemBaseType)e, patientId);
+            Resource resource = CreateAllergyIntolerance(e, patientId);
             resource.AddExtension("http://fhir.mireto.com/codeList", e.CreateCodeableConcept());
 
             resource.AddAssociatedEncounter(consultationId);
@@ -366,7 +363,7 @@ namespace EmisAdapter.EmisFhir1
                 MasterIdentifier = FhirUtils.CreateIdentifier("http://www.e-mis.com/emisopen/MedicalRecord/IdentType/GUID", a.GUID),
                 Subject = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patientId),
                 Author = a.ResponsibleUser.ToPractitionerList(),
-                Indexed = a.DateAndTime.HasValue ? (DateTimeOffset?)a.DateAndTime : null,
+                Indexed = a.DateAndTime,
                 Type = a.CreateCodeableConcept() ?? FhirUtils.CreateCodeableConcept("EmisWeb attachment"),
                 Status = DocumentReference.DocumentReferenceStatus.Current,
                 Description = string.IsNullOrEmpty(a.DescriptiveText) ? a.Title : a.DescriptiveText,
@@ -374,12 +371,11 @@ namespace EmisAdapter.EmisFhir1
                 Location = Common.Utils.ResourceReferenceAsUri(a.BinaryPseudoId(patientId), FhirResourceReference.Binary)
             };
 
-            var retVal = documentReference;
-            retVal.AddAssociatedEncounter(consultationId);
+            documentReference.AddAssociatedEncounter(consultationId);
 
             if (!string.IsNullOrEmpty(a.FileName))
-                retVal.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/documentName", a.FileName));
-            return retVal;
+                documentReference.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/documentName", a.FileName));
+            return documentReference;
         }
 
         private static Resource CreateTestResult(PathologyTestType test, string patientId, DateTime reportDate)
@@ -426,8 +422,8 @@ namespace EmisAdapter.EmisFhir1
             decimal value;
             // Bounds are parsed with the current culture; an unparseable bound keeps its Quantity
             // but with a null value, so one-sided ranges survive.
-            decimal? low = (decimal.TryParse(range.MinRange, out value)) ? value : (decimal?)null;
-            decimal? high = (decimal.TryParse(range.MaxRange, out value)) ? value : (decimal?)null;
+            decimal? low = decimal.TryParse(range.MinRange, out value) ? value : null;
+            decimal? high = decimal.TryParse(range.MaxRange, out value) ? value : null;
 
             return new Observation.ObservationReferenceRangeComponent
             {
@@ -500,23 +496,20 @@ namespace EmisAdapter.EmisFhir1
                 ExpirationDate = Common.DateUtils.DateStringToFhirDate(EmisUtils.GetQualifier(e, "Expiry Date"), "dd-MMM-yyyy"),
             };
 
-            var retVal = immunization;
-            retVal.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/notes", e.DescriptiveText));
+            immunization.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/notes", e.DescriptiveText));
 
-            retVal.AddAssociatedEncounter(consultationId);
-            return retVal;
+            immunization.AddAssociatedEncounter(consultationId);
+            return immunization;
         }
 
         private static Coding ProblemToCoding(ProblemType problem)
         {
-            Coding coding = new Coding
+            return new Coding
             {
                 System = new Uri("http://www.e-mis.com/emisopen/MedicalRecord/Problem/ProblemStatus"),
                 Code = problem.ProblemStatus.ToString(System.Globalization.CultureInfo.CurrentCulture),
                 Display = EmisUtils.ProblemStatusAsText(problem.ProblemStatus)
             };
-
-            return coding;
         }
 
         private static CodeableConcept SignificanceToCodeableConcept(ProblemType problem)
