@@ -40,7 +40,7 @@ namespace EmisAdapter {
 
         public static AllergyType Create(AllergyIntolerance allergyIntolerance, ConsultationOptions options)
         {
-            var allergyType = allergyIntolerance.GetIntegerExtension("http://www.e-mis.com/emisopen/MedicalRecord/AllergyType/AllergyType");
+            var allergyType = allergyIntolerance.GetIntegerExtension(JsonTransform.AllergyTypeExtension);
             var descriptiveText = allergyIntolerance.GetStringExtension("http://fhir.mireto.com/notes");
             var displayTerm = allergyIntolerance.Substance?.Display;
 

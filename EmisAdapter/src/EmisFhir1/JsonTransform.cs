@@ -490,10 +490,10 @@ namespace EmisAdapter.EmisFhir1
                 Performer = CreateNameValueResourceReference(FhirResourceReference.Practitioner, e.ResponsibleUser),
                 RefusedIndicator = false,
                 Reported = false,
-                LotNumber = EmisUtils.GetQualifier(e, "Batch Number"),
-                Site = FhirUtils.CreateCodeableConcept(EmisUtils.GetQualifier(e, "Injection site")),
-                Manufacturer = FhirUtils.SimpleResourceReference(EmisUtils.GetQualifier(e, "Manufacturer")),
-                ExpirationDate = Common.DateUtils.DateStringToFhirDate(EmisUtils.GetQualifier(e, "Expiry Date"), "dd-MMM-yyyy"),
+                LotNumber = EmisUtils.GetQualifier(e, EventType.QualifierBatchNumber),
+                Site = FhirUtils.CreateCodeableConcept(EmisUtils.GetQualifier(e, EventType.QualifierInjectionSite)),
+                Manufacturer = FhirUtils.SimpleResourceReference(EmisUtils.GetQualifier(e, EventType.QualifierManufacturer)),
+                ExpirationDate = Common.DateUtils.DateStringToFhirDate(EmisUtils.GetQualifier(e, EventType.QualifierExpiryDate), "dd-MMM-yyyy"),
             };
 
             immunization.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/notes", e.DescriptiveText));
