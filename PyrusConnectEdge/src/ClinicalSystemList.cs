@@ -34,7 +34,7 @@ namespace com.mireto.pyrusconnect.edge {
             //quick check for entries with the correct adapter - not robust
             var key = kvp.Key.ToUpperInvariant();
             if (AdapterType == AdapterType.EmisWeb && !key.Contains("ADAPTER=")) {
-                return true; //default adapter as cannon be provided in connection string
+                return true; //default adapter, as none need be given in the connection string
             }
             return key.Contains("ADAPTER=" + AdapterType.ToString().ToUpperInvariant());
         }

@@ -28,7 +28,7 @@ namespace Common
 
         public static DateTimeOffset? DefaultDateStringToNullableDate(string date) => ToNullableDateTimeOffset(DefaultDateStringToDate(date));
 
-        public static DateTimeOffset? ToNullableDateTimeOffset(DateTime date) => date == DateTime.MinValue ? (DateTimeOffset?)null : new DateTimeOffset(date);
+        public static DateTimeOffset? ToNullableDateTimeOffset(DateTime date) => date == DateTime.MinValue ? null : new DateTimeOffset(date);
 
         /// <summary>
         /// A default date and an "HH:mm" time, e.g. "07/03/2020" and "09:30", as a local time.
@@ -76,7 +76,7 @@ namespace Common
         public static DateTime? FhirDateToDate(this string fhirDate)
         {
             var date = FhirToDateTime(fhirDate);
-            return date == DateTime.MinValue ? (DateTime?)null : date.Date;
+            return date == DateTime.MinValue ? null : date.Date;
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace Common
 
         public static bool IsNullOrEmpty<T>(this ICollection<T> list) => list == null || list.Count == 0;
 
-        public static int? NullableInt(this string value) => int.TryParse(value, out var result) ? result : (int?)null;
+        public static int? NullableInt(this string value) => int.TryParse(value, out var result) ? result : null;
 
         public static string PrefixWithNewLine(this string text) => string.IsNullOrEmpty(text) ? text : Environment.NewLine + text;
 
