@@ -473,8 +473,7 @@ namespace EmisAdapter
                 }
                 else
                 {
-                    var resource = resourceEntry.Resource;
-                    AddElement(list, ElementFromResource(resource, resourceEntries, options));
+                    AddElement(list, ElementFromResource(resourceEntry.Resource, resourceEntries, options));
                 }
             }
 
